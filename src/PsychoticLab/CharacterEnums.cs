@@ -1,0 +1,12 @@
+namespace PsychoticLab
+{
+    /// <summary>
+    /// Yes is listed first, so each of these Yes/No enums defaults to Yes.
+    /// </summary>
+    public enum Elements { Yes, No }
+    public enum FacialHair { Yes, No }
+    public enum Gender { Male, Female }
+    public enum HeadCovering { HeadCoverings_Base_Hair, HeadCoverings_No_FacialHair, HeadCoverings_No_Hair }
+    public enum Race { Human, Elf }
+    public enum SkinColor { White, Brown, Black, Elf }
+}
