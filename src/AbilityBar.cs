@@ -431,9 +431,9 @@ public class AbilityBar : MonoBehaviour
 
     static string Describe(AbilityCatalog.Ability a)
     {
-        // Any kind other than Ability or Spell reads as "Off the global cooldown". A range of 2.4
+        // Any kind other than Weaponskill or Spell reads as "Off the global cooldown". A range of 2.4
         // m or less reads "Melee".
-        string kind = a.Kind == AbilityKind.Ability ? "Weaponskill" : a.Kind == AbilityKind.Spell ? "Spell" : "Off the global cooldown";
+        string kind = a.Kind == AbilityKind.Weaponskill ? "Weaponskill" : a.Kind == AbilityKind.Spell ? "Spell" : "Off the global cooldown";
         string cast = a.CastSeconds > 0 ? $"{a.CastSeconds:0.#} s cast" : "Instant";
         string range = a.Target == AbilityTarget.Self ? a.HealRadius > 0 ? $"Around you, {a.HealRadius:0} m" : "Self"
                        : a.Range <= 2.4f ? "Melee" : $"{a.Range:0} m";

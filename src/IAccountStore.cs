@@ -10,22 +10,6 @@ public interface IAccountStore
     string GetCanonicalName(string username);
 }
 
-public interface ICharacterStore
-{
-    System.Collections.Generic.List<CharacterRecord> ListForAccount(string accountName);
-    CharacterRecord Get(string accountName, string characterId);
-    /// <summary>
-    /// Takes no chicken name, so CreateCharacterBroadcast.ChickenName has to be stored afterwards
-    /// through SetChickenName.
-    /// </summary>
-    bool TryCreate(string accountName, string characterName, int classIndex, int colorIndex, string appearance, out CharacterRecord record, out string error);
-    void SetChickenName(string characterId, string chickenName);
-    bool Delete(string accountName, string characterId);
-    void SavePosition(string characterId, UnityEngine.Vector3 position);
-    bool SetPosition(string characterId, UnityEngine.Vector3 position);
-    void Flush();
-}
-
 public interface IInventoryStore
 {
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using FishNet;
 using FishNet.Managing;
 using FishNet.Transporting;
 using UnityEngine;

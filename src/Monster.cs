@@ -353,7 +353,7 @@ public class Monster : NetworkBehaviour
                 if (Flat(player.transform.position - _strikeCentre).magnitude > radius) continue;
                 if (player.TryGetComponent(out PlayerTargeting taunting))
                     taunting.AttackedBy(NetworkObject);                     // being hit fights back
-                player.GetComponent<Health>().Damage(damage, sourceName:
+                player.GetComponent<Health>().Damage(damage, source:
                     _specialWinding ? $"The {_displayName}'s {_specialName}" : $"The {_displayName}");
                 if (_specialWinding)
                     Debug.Log($"[Monster] {_displayName}'s big attack hits {player.DisplayName}");

@@ -409,7 +409,7 @@ public class PlayerAbilities : NetworkBehaviour
         bool combo = false;
         // Only short-reach strikes with no recast take part in combos. Anything else leaves the
         // combo state exactly as it was.
-        if (ability.Kind == AbilityKind.Strike && ability.Range <= StanceReach && ability.RecastSeconds <= 0f)
+        if (ability.Kind == AbilityKind.Weaponskill && ability.Range <= StanceReach && ability.RecastSeconds <= 0f)
         {
             // The combo hit lands when this follows the attack it finishes, still inside that attack's window.
             combo = ability.ComboFrom != null && ability.ComboFrom == _comboLast && Time.time < _comboUntil;

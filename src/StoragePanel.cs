@@ -262,7 +262,7 @@ public class StoragePanel : MonoBehaviour
             if (!ItemCatalog.TryGet(pair.Key, out var item)) continue;
             // Only materials and monster parts are stored; tools, food and other kinds stay in the
             // bag. The whole count of each stack is sent.
-            if (item.Kind is ItemKind.Material or ItemKind.MonsterPart)
+            if (item.Kind is ItemKind.Reagent or ItemKind.MonsterPart)
                 Move(item.Id, pair.Value, toChest: true);
         }
     }
