@@ -21,7 +21,8 @@ namespace UnityEngine.Console
         static double _busyUntil;
         static volatile bool _endOfInput;
 
-        static GameConsole() { EngineLoop.BeforeUpdate += Tick; }
+        // Runs after each frame, so a command acts on what that frame has shown (Start has run).
+        static GameConsole() { EngineLoop.AfterUpdate += Tick; }
         static double Now => Clock.Elapsed.TotalSeconds;
 
         public static bool Idle => Queue.IsEmpty && Now >= _busyUntil;
