@@ -62,6 +62,10 @@ namespace UnityEngine.Console
             else if (_endOfInput) Application.Quit();
         }
 
+        // Plumbing for play: a further command, given the rest of the line.
+        static readonly Dictionary<string, Func<string, string>> Extra = new Dictionary<string, Func<string, string>>();
+        public static void AddCommand(string name, Func<string, string> run) => Extra[name] = run;
+
         public static string Execute(string line)
         {
             string[] parts = (line ?? "").Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
@@ -97,7 +101,7 @@ namespace UnityEngine.Console
                     case "quit":
                         Application.Quit();
                         return "quitting";
-                    default: return Usage;
+                    default: return Extra.TryGetValue(parts[0].ToLowerInvariant(), out var run) ? run(rest) : Usage;
                 }
             }
             catch (FormatException) { return Usage; }
