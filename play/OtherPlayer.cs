@@ -23,6 +23,7 @@ public sealed class OtherPlayer
     /// <summary>Every chat line sent to this player, as "Sender: Text".</summary>
     public readonly List<string> Heard = new();
     private bool _triedCreate;
+    private int _readyCheckId;
 
     public OtherPlayer(string name)
     {
@@ -43,6 +44,7 @@ public sealed class OtherPlayer
             else
                 Client.Broadcast(new CreateCharacterBroadcast { Name = Name, Appearance = string.Empty, ChickenName = "Pip" });
         });
+        Client.RegisterBroadcast<DungeonReadyCheckBroadcast>((check, _) => _readyCheckId = check.CheckId);
         Client.RegisterBroadcast<ChatMessageBroadcast>((message, _) =>
         {
             string line = string.IsNullOrEmpty(message.Sender) ? message.Text : $"{message.Sender}: {message.Text}";
@@ -78,14 +80,15 @@ public sealed class OtherPlayer
 
     /// <summary>
     /// The console's `bot` command: `bot NAME join` starts a player, `bot NAME say TEXT` sends a chat
-    /// line as it, `bot NAME where` prints its position.
+    /// line as it, `bot NAME where` prints its position, `bot NAME ready yes|no` answers the last dungeon
+    /// ready check, `bot NAME use ID` walks up to an interactable and uses it.
     /// </summary>
     public static void AddConsoleCommand()
     {
         GameConsole.AddCommand("bot", rest =>
         {
             string[] words = rest.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length < 2) return "usage: bot NAME join | bot NAME say TEXT | bot NAME where";
+            if (words.Length < 2) return "usage: bot NAME join | bot NAME say TEXT | bot NAME where | bot NAME ready yes|no | bot NAME use ID";
             if (words[1] == "join")
             {
                 Started[words[0]] = new OtherPlayer(words[0]);
@@ -96,7 +99,17 @@ public sealed class OtherPlayer
             {
                 case "say": player.Send(new ChatSendBroadcast { Text = words.Length > 2 ? words[2] : string.Empty }); return "";
                 case "where": return player.Identity != null ? $"{player.Name} at {player.Identity.transform.position}" : $"{player.Name} is not in the world";
-                default: return "usage: bot NAME join | bot NAME say TEXT | bot NAME where";
+                case "ready":
+                    player.Send(new DungeonReadyAnswerBroadcast { CheckId = player._readyCheckId, Accept = words.Length > 2 && words[2] == "yes" });
+                    return "";
+                case "use":
+                    // Walks up to the thing in its own scene (placed beside it: it has no keys) and uses it.
+                    if (player.Identity == null || words.Length < 3
+                        || !Interactable.TryGet(words[2], player.Identity.gameObject.scene, out Interactable target)) return $"{player.Name} sees no {(words.Length > 2 ? words[2] : "thing")}";
+                    player.Identity.transform.position = target.transform.position + target.transform.forward + Vector3.up;
+                    player.Send(new InteractBroadcast { Id = target.Id });
+                    return "";
+                default: return "usage: bot NAME join | bot NAME say TEXT | bot NAME where | bot NAME ready yes|no | bot NAME use ID";
             }
         });
     }

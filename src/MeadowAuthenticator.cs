@@ -503,6 +503,8 @@ public partial class MeadowAuthenticator : Authenticator
 
             var existing = pair.Key;
             _accountByConnection.Remove(existing);
+            // With the entry gone, the logout handler won't remove the online row: remove it here.
+            SafeAdmin(() => _admin.RemoveOnline(existing.ClientId));
             Debug.Log($"[Auth] {accountName} logged in again; closing previous session (connection {existing.ClientId}).");
 
             if (existing.IsActive)

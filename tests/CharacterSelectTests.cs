@@ -1,3 +1,4 @@
+using UnityEngine;
 using Xunit;
 
 [Collection("Game")]
@@ -8,16 +9,22 @@ public class CharacterSelectTests
     {
         PlayerIdentity first = Game.EnterWorld("selector", "Bramble");
         Assert.Equal("Bramble", first.DisplayName);
+        string id = first.CharacterId;
 
         Game.LogOut();
-        string screen = Game.Console("set username-field selector", "set password-field secret123", "click login-button", "wait 0.5");
-        Assert.Contains("[Button] Bramble", screen);
+        CharacterRecord saved = ServerStorage.Characters.Get("selector", id);
+        Assert.True(saved.HasPosition);
+        Game.Console("set username-field selector", "set password-field secret123", "click login-button");
+        Game.Until(() => GameConsoleStatus().Contains("[Button] Bramble"), what: "the character list");
 
-        Game.Console("click new-character-button", "set name-field bramble", "click create-character-button", "wait 0.5");
-        Assert.Contains("taken", GameConsoleStatus());
+        Game.Console("click new-character-button", "set name-field bramble", "click create-character-button");
+        Game.Until(() => GameConsoleStatus().Contains("taken"), what: "the refusal");
 
         Game.Console("click back-button", "click Bramble", "click enter-button");
         Game.Until(() => CharacterScreen.InWorld, what: "entering with the listed character");
+        PlayerIdentity again = PlayerIdentity.Active.Find(p => p.IsOwner);
+        System.Console.WriteLine($"saved {saved.Position} now {again.transform.position}");
+        Assert.True(Vector3.Distance(saved.Position, again.transform.position) < 0.01f, $"spawned at {again.transform.position}, saved {saved.Position}");
     }
 
     static string GameConsoleStatus() => UnityEngine.Console.GameConsole.Screen();

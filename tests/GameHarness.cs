@@ -50,8 +50,9 @@ public static class Game
     {
         LogOut();
         Console("set server-field This PC (local)", "set username-field " + account, "set password-field secret123",
-            "click create-button", "wait 0.5", "click new-character-button", "set name-field " + character,
-            "click create-character-button");
+            "click create-button");
+        Until(() => GameConsole.Screen().Contains("new-character-button"), what: "the character screen");
+        Console("click new-character-button", "set name-field " + character, "click create-character-button");
         Until(() => CharacterScreen.InWorld, what: "entering the world");
         return PlayerIdentity.Active.Find(p => p.IsOwner);
     }

@@ -54,6 +54,13 @@ namespace FishNet.Managing
             authenticator.OnAuthenticationResult += ServerManager.AuthenticationResult;
         }
 
+        // The application quits: the connections stop as on a normal stop (clients dropped, their objects despawned).
+        private void OnApplicationQuit()
+        {
+            _serverManager?.StopConnection(true);
+            _clientManager?.StopConnection();
+        }
+
         private void OnDestroy()
         {
             Instances.Remove(this);

@@ -14,7 +14,7 @@ namespace UnityEngine.Console
 {
     public static class GameConsole
     {
-        const string Usage = "commands: screen | click NAME-or-TEXT [right] | set NAME TEXT | key KEY | hold KEY SECONDS | wait SECONDS | type TEXT | mouse DX DY | scroll Y | quit";
+        const string Usage = "commands: screen | click NAME-or-TEXT[#N] [right] | set NAME TEXT | key KEY | hold KEY SECONDS | wait SECONDS | type TEXT | mouse DX DY | scroll Y | quit";
         static readonly ConcurrentQueue<string> Queue = new ConcurrentQueue<string>();
         static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         static readonly List<(double at, VisualElement target, KeyUpEvent up)> KeyUps = new List<(double, VisualElement, KeyUpEvent)>();
@@ -167,13 +167,17 @@ namespace UnityEngine.Console
         // By name, else by exact text (a field's label counts as its text), else by text ignoring case.
         static VisualElement Find(string key, Func<VisualElement, bool> wanted, out int matches)
         {
+            // "TEXT#N" picks the Nth of several matches, as a player can click any of them.
+            int pick = 0;
+            Match nth = Regex.Match(key, @"^(.+)#(\d+)$");
+            if (nth.Success) { key = nth.Groups[1].Value; pick = int.Parse(nth.Groups[2].Value) - 1; }
             VisualElement[] all = AllDisplayed().Where(wanted).ToArray();
             string Text(VisualElement e) => e is TextElement t ? Plain(t) : e is BaseField<string> || e is Toggle ? LabelOf(e) : null;
             VisualElement[] hits = all.Where(e => e.name == key).ToArray();
             if (hits.Length == 0) hits = all.Where(e => Text(e) == key).ToArray();
             if (hits.Length == 0) hits = all.Where(e => string.Equals(Text(e), key, StringComparison.OrdinalIgnoreCase)).ToArray();
             matches = hits.Length;
-            return hits.FirstOrDefault();
+            return hits.ElementAtOrDefault(pick);
         }
 
         static string Click(string key, bool right)

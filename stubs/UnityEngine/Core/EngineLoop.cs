@@ -58,6 +58,8 @@ namespace UnityEngine
             var clock = Stopwatch.StartNew();
             double next = 0;
             while (!QuitRequested) { Step(); next = Pace(clock, next); }
+            // The player quits: every live behaviour is sent OnApplicationQuit.
+            foreach (Behaviour b in _live.ToArray()) if (b._live) Send(b, "OnApplicationQuit");
         }
 
         public static void RunFor(float seconds)
