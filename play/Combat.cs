@@ -31,13 +31,13 @@ public static partial class MeadowScenes
         fx.AddComponent<FxLibrary>().Configure(effects);
         fx.SetActive(true);
 
-        Bandit = Prefabs.Monster("Bandit", 3, 120, 120, new[]
+        Bandit = Prefabs.Monster("Bandit", 3, 100, 120, new[]
         {
             new Monster.Loot { ItemId = "copper_coin", Quantity = 2 },
             new Monster.Loot { ItemId = "troll_hide", Quantity = 1, Chance = 0.3f },
             new Monster.Loot { ItemId = "bandit_cutlass", Quantity = 1, Chance = 0.05f },
         });
-        BanditLeader = Prefabs.Monster("Bandit Leader", 6, 400, 300, new[]
+        BanditLeader = Prefabs.Monster("Bandit Leader", 6, 300, 300, new[]
         {
             new Monster.Loot { ItemId = "golem_heart", Quantity = 1 },
             new Monster.Loot { ItemId = "copper_coin", Quantity = 5 },

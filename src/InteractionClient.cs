@@ -246,8 +246,9 @@ public class InteractionClient : MonoBehaviour
     private void OnClientConnectionState(ClientConnectionStateArgs args)
     {
         // Scene objects survive a connection change: a new connection starts with every
-        // interactable shown again until the server says otherwise.
-        if (args.ConnectionState != FishNet.Transporting.LocalConnectionState.Starting)
+        // interactable shown again until the server says otherwise. On a host the objects are the
+        // server's own, so their state stands.
+        if (args.ConnectionState != FishNet.Transporting.LocalConnectionState.Starting || _networkManager.IsServerStarted)
         {
             return;
         }

@@ -218,7 +218,8 @@ namespace UnityEngine.Console
         static string Key(string spec, float seconds)
         {
             if (!InputConsole.Press(spec, seconds)) return $"unknown key \"{spec}\"";
-            if (seconds > 0) _busyUntil = Now + seconds;
+            // A held mouse button lets the next commands run, so `mouse DX DY` can drag while it is down.
+            if (seconds > 0 && !spec.EndsWith("Button", StringComparison.OrdinalIgnoreCase)) _busyUntil = Now + seconds;
             VisualElement target = Focused;
             string[] keys = spec.Split('+');
             KeyCode code = ToKeyCode(keys[^1]);
