@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 [Collection("Game")]
@@ -35,9 +34,7 @@ public class BagTests
         Assert.Equal(112, health.Max);
 
         // Hovered in the bag, 1 puts it on the belt (kept for the character); Ctrl+1 uses it.
-        var document = MeadowScenes.Ui.GetComponent<UIDocument>().rootVisualElement;
-        document.Q<VisualElement>(className: "bag-row").SendEvent(new PointerEnterEvent());
-        Game.Console("key 1", "key I", "wait 0.3");
+        Game.Console("hover Healing draught", "key 1", "key I", "wait 0.3");
         Assert.Equal("healing_draught,,,", PlayerPrefs.GetString("quickslots.Tilly"));
         health.Damage(20);
         Game.Console("key Ctrl+1", "wait 0.3");

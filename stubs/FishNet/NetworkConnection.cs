@@ -27,7 +27,6 @@ namespace FishNet.Connection
         public bool IsAuthenticated { get; internal set; }
         public bool IsLocalClient => _client != null && !_client.IsExtra;
         public HashSet<NetworkObject> Objects { get; } = new HashSet<NetworkObject>();
-        public NetworkObject FirstObject { get { foreach (NetworkObject o in Objects) return o; return null; } }
         public HashSet<Scene> Scenes { get; } = new HashSet<Scene>();
 
         public void Disconnect(bool immediately) => _server?.Drop(this, immediately);

@@ -27,7 +27,6 @@ namespace FishNet.Managing
 
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
 
         // The managers are components on this object, as in the engine; made here when missing.
         private T Part<T>() where T : UnityEngine.Component
@@ -84,9 +83,7 @@ namespace FishNet
                 return UnityEngine.Object.FindAnyObjectByType<Managing.NetworkManager>();
             }
         }
-        public static ServerManager ServerManager => NetworkManager?.ServerManager;
         public static ClientManager ClientManager => NetworkManager?.ClientManager;
-        public static TimeManager TimeManager => NetworkManager?.TimeManager;
     }
 
     // Everything that crosses the in-process "wire" waits here for the next frame and is run in order.

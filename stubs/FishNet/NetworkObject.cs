@@ -21,7 +21,6 @@ namespace FishNet.Object
 
         public int ObjectId { get; private set; } = -1;
         public NetworkConnection Owner => _owner ?? NetworkConnection.Empty;
-        public int OwnerId => Owner.ClientId;
         // The owner is the first in-process client (the one the UI follows).
         public bool IsOwner => Owner.IsActive && Owner.IsLocalClient;
         public bool IsSpawned { get; private set; }
@@ -92,18 +91,11 @@ namespace FishNet.Object
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServerInitialized => NetworkObject != null && NetworkObject.IsServerInitialized;
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
-        public bool IsServerStarted => NetworkManager != null && NetworkManager.IsServerStarted;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : NetworkConnection.Empty;
-        public int OwnerId => Owner.ClientId;
-        public int ObjectId => NetworkObject != null ? NetworkObject.ObjectId : -1;
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager != null ? NetworkManager.ServerManager : null;
-        public ClientManager ClientManager => NetworkManager != null ? NetworkManager.ClientManager : null;
         public TimeManager TimeManager => NetworkManager != null ? NetworkManager.TimeManager : null;
-        public Managing.Scened.SceneManager SceneManager => NetworkManager != null ? NetworkManager.SceneManager : null;
-        public NetworkConnection LocalConnection => ClientManager != null ? ClientManager.Connection : NetworkConnection.Empty;
 
         public virtual void Awake() { }
         public virtual void OnStartNetwork() { }

@@ -9,7 +9,7 @@ using EngineScenes = UnityEngine.SceneManagement.SceneManager;
 
 namespace FishNet.Managing.Scened
 {
-    public enum ReplaceOption : byte { All, OnlineOnly, None }
+    public enum ReplaceOption : byte { All, None = 2 }
 
     public class SceneLookupData
     {

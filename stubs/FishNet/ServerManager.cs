@@ -238,8 +238,6 @@ namespace FishNet.Managing.Server
 
         // ---- spawning ----
 
-        public void Spawn(GameObject go, NetworkConnection ownerConnection = null, Scene scene = default) =>
-            Spawn(go != null ? go.GetComponent<NetworkObject>() : null, ownerConnection, scene);
 
         public void Spawn(NetworkObject networkObject, NetworkConnection ownerConnection = null, Scene scene = default)
         {

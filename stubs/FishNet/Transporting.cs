@@ -3,7 +3,7 @@ namespace FishNet.Transporting
 {
     public enum LocalConnectionState : byte { Stopped = 0, Starting = 1, Started = 2, Stopping = 3 }
     public enum RemoteConnectionState : byte { Stopped = 0, Started = 2 }
-    public enum Channel : byte { Reliable = 0, Unreliable = 1 }
+    public enum Channel : byte { Reliable = 0 }
 
     public struct ServerConnectionStateArgs { public LocalConnectionState ConnectionState; }
     public struct ClientConnectionStateArgs { public LocalConnectionState ConnectionState; }

@@ -10,8 +10,6 @@ namespace FishNet.Serializing
         private byte[] _buffer = new byte[64];
         public int Length { get; private set; }
 
-        public void Reset() => Length = 0;
-        public byte[] GetBuffer() => _buffer;
         public ArraySegment<byte> GetArraySegment() => new ArraySegment<byte>(_buffer, 0, Length);
 
         private Span<byte> Take(int count)

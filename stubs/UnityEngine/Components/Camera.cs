@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -43,7 +43,6 @@ namespace UnityEngine
 
         // Camera space: x right, y up, z forward (depth), unscaled.
         Vector3 ToView(Vector3 p) => Quaternion.Inverse(transform.rotation) * (p - transform.position);
-        Vector3 FromView(Vector3 v) => transform.position + transform.rotation * v;
         float HalfHeight(float depth) => orthographic ? orthographicSize : depth * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -57,19 +56,5 @@ namespace UnityEngine
             Vector3 vp = WorldToViewportPoint(position);
             return new Vector3(vp.x * pixelWidth, vp.y * pixelHeight, vp.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float h = HalfHeight(position.z), w = h * aspect;
-            return FromView(new Vector3((position.x - 0.5f) * 2f * w, (position.y - 0.5f) * 2f * h, position.z));
-        }
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 dir = orthographic ? transform.forward : near - transform.position;
-            return new Ray(near, dir);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
 }

@@ -15,50 +15,27 @@ namespace UnityEngine
                 return id;
             }
         }
-        public static Shader Find(string name) => new Shader { name = name };
     }
 
-    public class Material : Object
-    {
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
+    public class Material : Object { }
 
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> _values = new Dictionary<int, object>();
 
-        public bool isEmpty => _values.Count == 0;
-        public void Clear() => _values.Clear();
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
     public class Renderer : Component
     {
         readonly Dictionary<int, object> _block = new Dictionary<int, object>();
         Material[] _shared = new Material[0];
-        [System.NonSerialized] bool _instanced;   // a copy gets its own instances again
 
         public bool enabled { get; set; } = true;
         public Material sharedMaterial
         {
             get => _shared.Length > 0 ? _shared[0] : null;
-            set { if (_shared.Length == 0) _shared = new Material[1]; _shared[0] = value; _instanced = false; }
-        }
-        public Material[] sharedMaterials { get => (Material[])_shared.Clone(); set { _shared = (Material[])(value ?? new Material[0]).Clone(); _instanced = false; } }
-        // Reading material(s) gives this renderer its own copies, as in the engine.
-        public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set => sharedMaterials = value; }
-        void Instance()
-        {
-            if (_instanced) return;
-            for (int i = 0; i < _shared.Length; i++)
-                if (_shared[i] != null) _shared[i] = new Material(_shared[i]) { name = _shared[i].name + " (Instance)" };
-            _instanced = true;
+            set { if (_shared.Length == 0) _shared = new Material[1]; _shared[0] = value; }
         }
 
         // World box: the mesh's bounds placed by the transform when there is a mesh, else a point at the transform.
@@ -90,9 +67,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer { }
-
-
     public class Mesh : Object
     {
         public Bounds bounds { get; set; }
@@ -101,7 +75,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Texture : Object
@@ -119,7 +92,7 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
+    public enum LightType { Directional = 1, Point = 2 }
 
     public class Light : Behaviour
     {
@@ -158,10 +131,8 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
     }
 }

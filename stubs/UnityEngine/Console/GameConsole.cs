@@ -14,7 +14,7 @@ namespace UnityEngine.Console
 {
     public static class GameConsole
     {
-        const string Usage = "commands: screen | click NAME-or-TEXT[#N] [right] | set NAME TEXT | key KEY | hold KEY SECONDS | wait SECONDS | type TEXT | mouse DX DY | scroll Y | quit";
+        const string Usage = "commands: screen | click NAME-or-TEXT[#N] [right] | hover NAME-or-TEXT[#N] | drag FROM TO | set NAME TEXT | key KEY | hold KEY SECONDS | wait SECONDS | type TEXT | mouse DX DY | scroll Y | quit";
         static readonly ConcurrentQueue<string> Queue = new ConcurrentQueue<string>();
         static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         static readonly List<(double at, VisualElement target, KeyUpEvent up)> KeyUps = new List<(double, VisualElement, KeyUpEvent)>();
@@ -80,6 +80,8 @@ namespace UnityEngine.Console
                     case "click":
                         bool right = args.Length > 1 && args[^1].Equals("right", StringComparison.OrdinalIgnoreCase);
                         return Click(right ? rest.Substring(0, rest.Length - 5).TrimEnd() : rest, right);
+                    case "hover": return Hover(rest);
+                    case "drag": return Drag(args);
                     case "set": return Set(args.Length > 0 ? args[0] : "", args.Length > 0 ? rest.Substring(args[0].Length).TrimStart() : "");
                     case "key": return args.Length == 1 ? Key(args[0], 0f) : Usage;
                     case "hold": return args.Length == 2 ? Key(args[0], Num(args[1])) : Usage;
@@ -197,6 +199,70 @@ namespace UnityEngine.Console
             e.SendEvent(new PointerUpEvent { button = button, position = at });
             e.SendEvent(new ClickEvent { button = button, position = at });
             return $"clicked {what}{(right ? " (right)" : "")}{(matches > 1 ? $" (first of {matches} matches)" : "")}";
+        }
+
+        static VisualElement _pointerOver;
+        static int _placed;
+
+        // The element under a pointer put on NAME-or-TEXT: the first that takes the pointer. No layout runs, so
+        // every bound is empty; one the pointer goes to gets a spot of its own, apart from every other and from
+        // the mouse's resting place, so hit tests against worldBound find it.
+        static VisualElement PointAt(string key)
+        {
+            VisualElement e = Find(key, _ => true, out _);
+            while (e != null && e.pickingMode == PickingMode.Ignore) e = e.parent;
+            if (e == null || e.panel == null) return null;
+            Rect w = e.worldBound, l = e.layout;
+            if (w.width <= 0 || w.height <= 0)
+            {
+                e.layout = new Rect(8 + 112 * (_placed % 8) - (w.x - l.x), 8 + 48 * (_placed / 8) - (w.y - l.y), 100, 40);
+                _placed++;
+            }
+            return e;
+        }
+
+        // The pointer moves onto e: leave for the elements it left (innermost first), enter for those it entered (outermost first), then a move.
+        static void MoveTo(VisualElement e, Vector2 at)
+        {
+            var now = new List<VisualElement>();
+            var was = new List<VisualElement>();
+            for (VisualElement p = e; p != null; p = p.parent) now.Add(p);
+            for (VisualElement p = _pointerOver; p != null; p = p.parent) was.Add(p);
+            foreach (VisualElement p in was) if (!now.Contains(p)) p.SendEvent(new PointerLeaveEvent { position = at });
+            for (int i = now.Count - 1; i >= 0; i--) if (!was.Contains(now[i])) now[i].SendEvent(new PointerEnterEvent { position = at });
+            _pointerOver = e;
+            e.SendEvent(new PointerMoveEvent { position = at });
+        }
+
+        static string Tag(VisualElement e) => $"[{e.GetType().Name}{(string.IsNullOrEmpty(e.name) ? "" : " " + e.name)}]";
+
+        static string Hover(string key)
+        {
+            VisualElement e = PointAt(key);
+            if (e == null) return $"no displayed element named or showing \"{key}\" takes the pointer";
+            MoveTo(e, e.worldBound.center);
+            return $"pointer over {key} {Tag(e)}";
+        }
+
+        // Press on FROM, move past any drag threshold, move over TO and release there. The split between FROM and
+        // TO is the first that names two displayed elements.
+        static string Drag(string[] words)
+        {
+            for (int i = 1; i < words.Length; i++)
+            {
+                string fromKey = string.Join(" ", words.Take(i)), toKey = string.Join(" ", words.Skip(i));
+                if (Find(fromKey, _ => true, out _) == null || Find(toKey, _ => true, out _) == null) continue;
+                VisualElement from = PointAt(fromKey), to = PointAt(toKey);
+                if (from == null || to == null) return $"\"{(from == null ? fromKey : toKey)}\" does not take the pointer";
+                Vector2 a = from.worldBound.center, b = to.worldBound.center;
+                MoveTo(from, a);
+                from.SendEvent(new PointerDownEvent { button = 0, position = a });
+                MoveTo(from, a + new Vector2(20, 0));
+                MoveTo(to, b);
+                to.SendEvent(new PointerUpEvent { button = 0, position = b });
+                return $"dragged {fromKey} {Tag(from)} onto {toKey} {Tag(to)}";
+            }
+            return "drag FROM TO: no two displayed elements named or showing those";
         }
 
         static string Set(string key, string text)

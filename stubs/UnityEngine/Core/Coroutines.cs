@@ -49,13 +49,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-        System.Action<AsyncOperation> _completed;
-        public event System.Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else _completed += value; }
-            remove { _completed -= value; }
-        }
-        internal void Complete() { isDone = true; _completed?.Invoke(this); }
+        internal void Complete() { isDone = true; }
     }
 }

@@ -107,16 +107,6 @@ namespace UnityEngine
                 if (_destroys[i].due <= Time.time) { Object o = _destroys[i].obj; _destroys.RemoveAt(i--); DestroyNow(o); }
         }
 
-        public static void Reset()
-        {
-            _pending.Clear();
-            foreach (GameObject g in GameObject.All.ToArray()) if (g.transform.parent == null) DestroyNow(g);
-            _destroys.Clear(); _coroutines.Clear(); _invokes.Clear(); _deferred.Clear(); _live.Clear();
-            _suspended = 0;
-            SceneManagement.SceneManager.ResetScenes();
-            QuitRequested = false;
-        }
-
         // ---- messages ----
         static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         internal static MethodInfo Find(Type type, string name)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2 }
 
     public sealed class GameObject : Object
     {
@@ -14,12 +14,7 @@ namespace UnityEngine
         internal bool _asset;                         // meaningful on roots only
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
         internal GameObject(string name, bool asset)
         {
             _name = name;
@@ -40,14 +35,12 @@ namespace UnityEngine
             g.AddComponent<MeshFilter>();
             g.AddComponent<MeshRenderer>();
             if (type == PrimitiveType.Sphere) g.AddComponent<SphereCollider>();
-            else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) g.AddComponent<CapsuleCollider>();
-            else g.AddComponent<BoxCollider>();   // the engine gives Plane and Quad a MeshCollider
+            else g.AddComponent<CapsuleCollider>();
             return g;
         }
 
         internal bool IsAsset => transform.root.gameObject._asset;
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
         public SceneManagement.Scene scene => new SceneManagement.Scene(transform.root.gameObject._scene);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }

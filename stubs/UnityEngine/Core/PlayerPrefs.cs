@@ -38,8 +38,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Data().Ints.TryGetValue(key, out int v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Data().Floats.TryGetValue(key, out float v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Data().Strings.TryGetValue(key, out string v) ? v : defaultValue;
-        public static bool HasKey(string key) { Store s = Data(); return s.Ints.ContainsKey(key) || s.Floats.ContainsKey(key) || s.Strings.ContainsKey(key); }
-        public static void DeleteKey(string key) { Store s = Data(); s.Ints.Remove(key); s.Floats.Remove(key); s.Strings.Remove(key); Save(); }
 
         public static void Save()
         {

@@ -1,11 +1,6 @@
-// Stand-in for UnityEngine.ScriptableObject (a plain data object; CreateInstance for play).
-using System;
+// Stand-in for UnityEngine.ScriptableObject (a plain data object).
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-    }
+    public class ScriptableObject : Object { }
 }

@@ -34,7 +34,6 @@ namespace UnityEngine
         public static string version => "0.1.0";
         public static string buildGUID => "00000000000000000000000000000000";
         public static bool isEditor => false;
-        public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
         public static void Quit() => EngineLoop.QuitRequested = true;
 
@@ -61,11 +60,9 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => true;
         public static void Log(object message) => System.Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => System.Console.Error.WriteLine("Warning: " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => System.Console.Error.WriteLine("Exception: " + exception);
     }
 }

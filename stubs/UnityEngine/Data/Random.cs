@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         static System.Random _rng = new System.Random();
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
         // Both ends included, as in the engine.
         public static float value => (float)(_rng.Next(0, 16777217) / 16777216.0);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;

@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => _down;
         public bool wasPressedThisFrame => _down && !_was;
-        public bool wasReleasedThisFrame => !_down && _was;
     }
 
     public class KeyControl : ButtonControl

@@ -1,7 +1,7 @@
 // Stand-in for the input system's low-level state structs (UnityEngine.InputSystem.LowLevel: KeyboardState, MouseState, MouseButton).
 namespace UnityEngine.InputSystem.LowLevel
 {
-    public enum MouseButton { Left, Right, Middle, Forward, Back }
+    public enum MouseButton { Left }
 
     public struct KeyboardState
     {

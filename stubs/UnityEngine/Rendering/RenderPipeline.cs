@@ -6,8 +6,6 @@ namespace UnityEngine.Rendering
         public class StandardRequest
         {
             public RenderTexture destination;
-            public int mipLevel;
-            public int slice;
         }
 
         public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => false;

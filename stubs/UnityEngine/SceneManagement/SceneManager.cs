@@ -8,7 +8,7 @@ namespace UnityEngine.SceneManagement
     {
         static readonly List<SceneData> _loaded = new List<SceneData>();
         static readonly Dictionary<string, Action<Scene>> _builders = new Dictionary<string, Action<Scene>>();
-        static SceneData _active, _building, _dontDestroy;
+        static SceneData _active, _building;
         static int _nextHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
@@ -23,7 +23,6 @@ namespace UnityEngine.SceneManagement
             _active = scene._data;
             return true;
         }
-        public static Scene GetSceneByName(string name) => new Scene(_loaded.Find(s => s.Name == name));
 
         // Plumbing for play: how to build a named scene (its GameObjects are created inside build).
         public static void RegisterBuilder(string sceneName, Action<Scene> build) => _builders[sceneName] = build;
@@ -39,18 +38,7 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
         public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) => Load(sceneName, parameters.loadSceneMode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) =>
-            LoadSceneAsync(sceneName, new LoadSceneParameters(mode));
-        // Takes effect at the start of the next frame, as the engine's loads do.
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters)
-        {
-            if (!_builders.ContainsKey(sceneName)) { Missing(sceneName); return null; }
-            var op = new AsyncOperation();
-            EngineLoop._pending.Add(() => { try { Load(sceneName, parameters.loadSceneMode); } finally { op.Complete(); } });
-            return op;
-        }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.IsValid()) return null;
@@ -102,7 +90,5 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static SceneData TargetScene() => _building ?? Active();
-        internal static SceneData DontDestroyScene() => _dontDestroy ??= new SceneData { Handle = ++_nextHandle, Name = "DontDestroyOnLoad" };
-        internal static void ResetScenes() { _loaded.Clear(); _active = _building = _dontDestroy = null; }
     }
 }

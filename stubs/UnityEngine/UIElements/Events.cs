@@ -3,16 +3,14 @@ namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+    public enum MouseButton { LeftMouse, RightMouse }
 
     public abstract class EventBase
     {
         public VisualElement target { get; set; }
         public VisualElement currentTarget { get; internal set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         public void StopPropagation() => isPropagationStopped = true;
-        public void PreventDefault() => isDefaultPrevented = true;
         // Enter/leave events go to their target only; the others trickle down and bubble up.
         internal virtual bool Propagates => true;
     }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.UIElements' inline style types (IStyle, StyleLength, StyleEnum…): they only store values, nothing lays out or renders.
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null }
     public enum DisplayStyle { Flex, None }
     public enum Position { Relative, Absolute }
     public enum LengthUnit { Pixel, Percent }
@@ -84,7 +84,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
         public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
     }
 

@@ -66,12 +66,6 @@ namespace UnityEngine.UIElements
             _kids.Insert(index, child);
             child._parent = this;
         }
-        public void Remove(VisualElement element)
-        {
-            if (contentContainer != this) { contentContainer.Remove(element); return; }
-            if (element?._parent != this) throw new ArgumentException("This VisualElement is not my child");
-            element.RemoveFromHierarchy();
-        }
         public void RemoveAt(int index) => ElementAt(index).RemoveFromHierarchy();
         public void Clear()
         {
@@ -321,7 +315,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum LineJoin { Miter, Bevel, Round }
+    public enum LineJoin { Round = 2 }
 
     public class MeshGenerationContext
     {
