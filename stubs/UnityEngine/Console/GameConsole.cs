@@ -91,6 +91,7 @@ namespace UnityEngine.Console
                         return "";
                     case "type":
                         InputConsole.Type(rest);
+                        foreach (char c in rest) Focused?.SendEvent(new KeyDownEvent { character = c });
                         return $"typed {rest.Length} characters";
                     case "mouse":
                         if (args.Length != 2) return Usage;

@@ -65,7 +65,12 @@ namespace UnityEngine.UIElements
     public class TextField : BaseField<string>
     {
         public TextField() : this(null) { }
-        public TextField(string label) : base(label) { SetValueWithoutNotify(string.Empty); }
+        public TextField(string label) : base(label)
+        {
+            SetValueWithoutNotify(string.Empty);
+            // A focused field takes the typed characters, as the engine's text fields do.
+            RegisterCallback<KeyDownEvent>(e => { if (e.character != '\0' && !char.IsControl(e.character)) value += e.character; });
+        }
         public int maxLength { get; set; } = -1;
         public bool isPasswordField { get; set; }
         public override void SetValueWithoutNotify(string newValue)
