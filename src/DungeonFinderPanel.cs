@@ -129,7 +129,7 @@ public class DungeonFinderPanel : MonoBehaviour
     {
         if (!found) return "Not found yet";
         if (clears == 0) return "Found · not cleared yet";
-        int best = Mathf.RoundToInt(bestSeconds);
+        int best = (int)bestSeconds;
         return $"Cleared {clears}× · best {best / 60}:{best % 60:00}";
     }
 

@@ -46,7 +46,7 @@ public static class ServerAdminCommandLine
             return;
         }
 
-        output.WriteLine("Meadow Bound admin console. Type 'help' for the commands.");
+        output.WriteLine("Admin console. Type 'help' for the commands.");
         string line;
         while ((line = input.ReadLine()) != null)
         {

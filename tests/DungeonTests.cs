@@ -1,4 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -45,16 +48,21 @@ public class DungeonTests
         Assert.True(Vector3.Distance(Flat(player.transform.position), new Vector3(300f, 0f, 280f)) < 2f, $"placed at {player.transform.position}");
         Assert.Contains("Golem Cave: defeat what lurks here.", Game.Console("wait 0.2"));
 
+        // The clear falls past the half second, where cutting and rounding the time differ.
+        object instance = ((IDictionary)typeof(DungeonManager).GetField("_byPlayer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(DungeonManager.Instance))[player];
+        float startedAt = (float)instance.GetType().GetField("StartedAt").GetValue(instance);
+        Game.Until(() => (Time.time - startedAt) % 1f is > 0.55f and < 0.85f, what: "half past a second");
         foreach (Monster monster in Monster.Spawned.ToArray())
             if (monster.gameObject.scene == player.gameObject.scene) monster.Health.Damage(100000, player);
-        Game.Until(() => Game.Console("wait 0.1").Contains("Golem Cave cleared in"), what: "the clear line");
+        string clear = null;
+        Game.Until(() => (clear = Regex.Match(Game.Console("wait 0.1"), @"Golem Cave cleared in (\d+:\d\d)").Groups[1].Value) != "", what: "the clear line");
         Assert.Contains("+200 XP.", Game.Console("wait 0.1"));
         DungeonRecord record = ServerStorage.Progression.GetDungeon(player.CharacterId, DungeonCatalog.GolemCave);
         Assert.Equal(1, record.Clears);
         Assert.True(record.Unlocked && record.BestSeconds > 0f);
 
         string finder = Game.Console("key J");
-        Game.Until(() => (finder = Game.Console("wait 0.1")).Contains("Cleared 1× · best 0:0"), what: "the finder's record");
+        Game.Until(() => (finder = Game.Console("wait 0.1")).Contains("Cleared 1× · best " + clear), what: "the finder's record");
         Assert.Contains("On your own · you are in a dungeon", finder);
         Game.Console("key J");
 
