@@ -147,6 +147,9 @@ public class AbilityBar : MonoBehaviour
                     }
                     _pressAt = e.position;
                     _pressSlot = index;
+                    // A drag released elsewhere fires no click here, so the flag is reset on each
+                    // new press too.
+                    _dragFromSlot = false;
                 });
             slotElement.RegisterCallback<PointerMoveEvent>(e =>
                 {
@@ -337,17 +340,17 @@ public class AbilityBar : MonoBehaviour
     {
         int[] talents = abilities.TryGetComponent(out PlayerProgress progress) && progress.HasClientState
             ? progress.ClientTalents : null;
-        // A change in either the talents or the object name triggers a rebuild. Talents {1, 3} on
-        // an object named "Hero" give "1,3|Hero"; with no client state yet, the key is
-        // "basics|Hero".
-        string key = (talents != null ? string.Join(",", talents) : "basics") + "|" + abilities.name;
+        // A change in either the talents or the character triggers a rebuild. Talents {1, 3} on
+        // a character named "Hero" give "1,3|Hero"; with no client state yet, the key is
+        // "basics|Hero". Every player object has the same name, so the character's is used.
+        string character = abilities.TryGetComponent(out PlayerIdentity identity) ? identity.DisplayName : "?";
+        string key = (talents != null ? string.Join(",", talents) : "basics") + "|" + character;
         if (key == _layoutKey)
         {
             return;
         }
         _layoutKey = key;
-        HotbarLayout.Sync(abilities.TryGetComponent(out PlayerIdentity identity) ? identity.DisplayName : "?",
-            Talents.KnownAbilities(talents));
+        HotbarLayout.Sync(character, Talents.KnownAbilities(talents));
         // If Sync raises Changed, OnLayoutChanged has already cleared the key. Setting it again
         // stops the next update from rebuilding the layout a second time.
         _layoutKey = key;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -113,11 +114,13 @@ public struct Appearance
     {
         // Field order here must match the indices TryParse reads: version, five slots, three
         // colors, headwear flag.
-        return string.Join(",",
+        return string.Join(",", new object[]
+        {
             "1",
             Body, Face, Hair, Brows, Beard,
             Skin, HairColor, Eyes,
-            Headwear ? 1 : 0);
+            Headwear ? 1 : 0,
+        }.Select(value => System.Convert.ToString(value, CultureInfo.InvariantCulture)));
     }
 
     public static bool TryParse(string text, out Appearance appearance)

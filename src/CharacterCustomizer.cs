@@ -67,9 +67,9 @@ public class CharacterCustomizer : MonoBehaviour
     private void OnDestroy()
     {
         if (_stage != null) Destroy(_stage);
-        // Release frees the texture's GPU memory; the stage and its camera are destroyed
-        // separately.
-        if (_texture != null) _texture.Release();
+        // Release frees the texture's GPU memory and Destroy the texture itself; the stage and its
+        // camera are destroyed separately.
+        if (_texture != null) { _texture.Release(); Destroy(_texture); }
     }
 
     public void SetOutfit(int outfit, int colorIndex)

@@ -171,7 +171,7 @@ public class ChatBox : MonoBehaviour
         if (autoChat != null)
         {
             float delay = 6f;
-            if (Arg("-autochatDelay") is string d) float.TryParse(d, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out delay);
+            if (Arg("-autochatDelay") is string d && float.TryParse(d, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float given)) delay = given;
             yield return new WaitForSecondsRealtime(delay);
             Send(autoChat);
         }
@@ -457,9 +457,10 @@ public class ChatBox : MonoBehaviour
         if (_tabs.Tabs.Count > 1)
         {
             // Removes the tab this menu belongs to, then clamps the active index to the shorter
-            // list. The button only exists while more than one tab is left, so the list never goes
+            // list; a tab closed before the active one moves it back one, so it stays selected.
+            // The button only exists while more than one tab is left, so the list never goes
             // empty.
-            var close = new Button(() => { _tabs.Tabs.RemoveAt(index); CloseSettings(); SelectTab(Mathf.Min(_activeTab, _tabs.Tabs.Count - 1)); }) { text = "Close tab" };
+            var close = new Button(() => { _tabs.Tabs.RemoveAt(index); CloseSettings(); SelectTab(Mathf.Min(index < _activeTab ? _activeTab - 1 : _activeTab, _tabs.Tabs.Count - 1)); }) { text = "Close tab" };
             close.AddToClassList("chat-settings-button");
             buttons.Add(close);
         }

@@ -41,8 +41,12 @@ public class DungeonPortal : Interactable
 
     public void ConfigurePortal(string dungeonId, bool isExit)
     {
+        // An enabled portal is registered under what it was: it moves to what it is now.
+        bool enabledNow = isActiveAndEnabled;
+        if (enabledNow) OnDisable();
         _dungeonId = dungeonId;
         _isExit = isExit;
+        if (enabledNow) OnEnable();
     }
 
     protected override void OnEnable()

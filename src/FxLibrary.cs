@@ -14,7 +14,14 @@ public class FxLibrary : MonoBehaviour
     float _nextNightCheck;
 
     /// <summary>Sets the effect list from code.</summary>
-    public void Configure(Entry[] effects) => _effects = effects;
+    public void Configure(Entry[] effects)
+    {
+        _effects = effects;
+        // Awake may have run already, on the old list: the lookup follows the new one.
+        _byId.Clear();
+        foreach (var e in _effects)
+            if (e.Prefab != null && !string.IsNullOrEmpty(e.Id)) _byId[e.Id] = e;
+    }
 
     void Awake()
     {

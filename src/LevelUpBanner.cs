@@ -90,6 +90,8 @@ public class LevelUpBanner : MonoBehaviour
     private IEnumerator Play(int level)
     {
         _level.text = $"LEVEL {level}";
+        // A banner cut off mid-fade is slid back in place.
+        _banner.style.translate = new Translate(0f, 0f);
         _banner.BringToFront();
         _banner.style.display = DisplayStyle.Flex;
         Debug.Log($"[Progress] Level-up banner: {level}");

@@ -31,13 +31,14 @@ public class MeadowInteraction : MonoBehaviour
     [Tooltip("Seconds since last taking damage before gear can be changed.")]
     [SerializeField] private float _gearOutOfCombatSeconds = 6f;
 
-    // Interactables taken down to bring back, and when each comes back.
-    private readonly System.Collections.Generic.Dictionary<string, float> _respawnAt = new System.Collections.Generic.Dictionary<string, float>();
+    // Interactables taken down to bring back, and when each comes back: the copy itself, since
+    // copies of an id live in several scenes.
+    private readonly System.Collections.Generic.Dictionary<Interactable, float> _respawnAt = new System.Collections.Generic.Dictionary<Interactable, float>();
     /// <summary>
-    /// Reused each frame so that due ids can be gathered first and removed afterwards; SetAvailable
-    /// edits _respawnAt, which cannot change while it is being enumerated.
+    /// Reused each frame so that due interactables can be gathered first and removed afterwards;
+    /// SetAvailable edits _respawnAt, which cannot change while it is being enumerated.
     /// </summary>
-    private readonly System.Collections.Generic.List<string> _due = new System.Collections.Generic.List<string>();
+    private readonly System.Collections.Generic.List<Interactable> _due = new System.Collections.Generic.List<Interactable>();
 
     private void Awake()
     {
@@ -345,14 +346,14 @@ public class MeadowInteraction : MonoBehaviour
     {
         target.SetAvailable(available);
         // A respawn is scheduled only when the item is taken with a positive time. Any other call
-        // clears a pending respawn for that id.
+        // clears a pending respawn for that copy.
         if (!available && respawnSeconds > 0f)
         {
-            _respawnAt[target.Id] = Time.unscaledTime + respawnSeconds;
+            _respawnAt[target] = Time.unscaledTime + respawnSeconds;
         }
         else
         {
-            _respawnAt.Remove(target.Id);
+            _respawnAt.Remove(target);
         }
         _networkManager.ServerManager.Broadcast(new InteractableStateBroadcast { Ids = new[] { target.Id }, Available = new[] { available } });
     }
@@ -367,16 +368,16 @@ public class MeadowInteraction : MonoBehaviour
         {
             if (now >= pair.Value) _due.Add(pair.Key);
         }
-        foreach (string id in _due)
+        foreach (Interactable target in _due)
         {
-            // An id that no longer resolves is dropped, so it is not checked again every frame.
-            if (Interactable.TryGet(id, out Interactable target))
+            // A copy destroyed meanwhile is dropped, so it is not checked again every frame.
+            if (target != null)
             {
                 SetAvailable(target, true);
             }
             else
             {
-                _respawnAt.Remove(id);
+                _respawnAt.Remove(target);
             }
         }
     }

@@ -442,12 +442,13 @@ public class Monster : NetworkBehaviour
             return;
         }
         _stunnedUntil = Mathf.Max(_stunnedUntil, Time.time + seconds);
-        // Dropping back to Chase throws away the pending strike, so nothing lands when the stun
-        // ends. The special timer is already advanced, so a stunned special waits a full interval
-        // before it can come again.
+        // Dropping back to Chase throws away the pending strike, special or not, so nothing lands
+        // when the stun ends. The special timer is already advanced, so a stunned special waits a
+        // full interval before it can come again.
         if (_state == State.WindUp)
         {
             _state = State.Chase;
+            _specialWinding = false;
             CancelTelegraphObserversRpc();
         }
         Debug.Log($"[Monster] {_displayName} stunned for {seconds:0.#} s");
@@ -467,7 +468,7 @@ public class Monster : NetworkBehaviour
             float dist = Flat(candidate.transform.position - transform.position).magnitude;
             // Players already on the hunter list are picked up anywhere within leash range. Others
             // must be inside aggro range and closer than the best candidate found so far.
-            float reach = _hunters.Contains(candidate) ? _leashRange : bestDist;
+            float reach = _hunters.Contains(candidate) ? _leashRange : Mathf.Min(bestDist, _aggroRange);
             if (dist > reach) continue;
             if (best == null || dist < bestDist) { best = candidate; bestDist = dist; }
         }

@@ -573,10 +573,11 @@ public class PlayerAbilities : NetworkBehaviour
         for (int i = _dots.Count - 1; i >= 0; i--)
         {
             var dot = _dots[i];
-            // The extra hundredth of a second lets a tick that falls due exactly at the end still
-            // land. With a ten-second effect applied at t, ticks come at t+2, 4, 6, 8 and 10,
+            // An entry is dropped once its next tick falls past the end; the extra hundredth of a
+            // second lets a tick that falls due exactly at the end still land, however late its
+            // frame. With a ten-second effect applied at t, ticks come at t+2, 4, 6, 8 and 10,
             // which is five ticks, before the entry is dropped.
-            if (dot.Target == null || dot.Target.Health.IsDead || now > dot.EndsAt + 0.01f) { _dots.RemoveAt(i); continue; }
+            if (dot.Target == null || dot.Target.Health.IsDead || dot.NextAt > dot.EndsAt + 0.01f) { _dots.RemoveAt(i); continue; }
             if (now < dot.NextAt) continue;
             dot.Target.Health.Damage(dot.PerTick, _identity, AbilityCatalog.TryGet(dot.Ability, out var dotAbility) ? dotAbility.Name : null);
             // The next tick is stepped from the scheduled time rather than from now, so a late
@@ -586,7 +587,7 @@ public class PlayerAbilities : NetworkBehaviour
         for (int i = _hots.Count - 1; i >= 0; i--)
         {
             var hot = _hots[i];
-            if (hot.Target == null || hot.Target.IsDead || now > hot.EndsAt + 0.01f) { _hots.RemoveAt(i); continue; }
+            if (hot.Target == null || hot.Target.IsDead || hot.NextAt > hot.EndsAt + 0.01f) { _hots.RemoveAt(i); continue; }
             if (now < hot.NextAt) continue;
             int healed = hot.Target.Heal(hot.PerTick);
             HealThreat(hot.Healer, healed);

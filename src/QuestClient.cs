@@ -109,13 +109,12 @@ public class QuestClient : MonoBehaviour
 
     private void OnDialogue(DialogueBroadcast message, Channel channel)
     {
-        // A null or empty line list is ignored and leaves any open dialogue as it was; note _lines
-        // is already replaced, so an open box then holds the empty array.
-        _lines = message.Lines ?? new string[0];
-        if (_lines.Length == 0)
+        // A null or empty line list is ignored and leaves any open dialogue as it was.
+        if (message.Lines == null || message.Lines.Length == 0)
         {
             return;
         }
+        _lines = message.Lines;
 
         // A new dialogue always restarts at its first line, even if an earlier one was still open.
         _line = 0;

@@ -343,9 +343,9 @@ public class QuestManager : MonoBehaviour
         foreach (PlayerIdentity player in DungeonManager.Instance.PlayersInScene(monster.gameObject.scene))
         {
             int step = player != null ? StepOf(player) : 0;
-            // Only players still on steps 1 to 5 are rewarded, so a repeat boss kill never gives
-            // the hoe or goods twice.
-            if (step < AskMaple || step > DefeatLeader)
+            // Only players on the Defeat-the-Leader step are rewarded, so the clue chain can't be
+            // skipped and a repeat boss kill never gives the hoe or goods twice.
+            if (step != DefeatLeader)
             {
                 continue;
             }

@@ -60,7 +60,7 @@ public class QuickSlots : MonoBehaviour
         // Needs three values after the flag; a bad slot or time number skips the hook without
         // error.
         if (i < 0 || i + 3 >= args.Length
-            || !int.TryParse(args[i + 2], out var slot)
+            || !int.TryParse(args[i + 2], out var slot) || slot < 1 || slot > SlotCount
             || !float.TryParse(args[i + 3], System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var at)) yield break;
         // Waits for the local character, since Assign saves under that name.

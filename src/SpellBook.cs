@@ -86,10 +86,12 @@ public class SpellBook : MonoBehaviour
         // -autospellbook [seconds] opens the book for screenshots.
         string[] args = System.Environment.GetCommandLineArgs();
         int at = System.Array.IndexOf(args, "-autospellbook");
-        if (at >= 0 && at + 1 < args.Length)
+        if (at >= 0)
         {
-            // Invariant culture makes "1.5" read the same under any system locale.
-            StartCoroutine(OpenLater(float.Parse(args[at + 1], CultureInfo.InvariantCulture)));
+            // Invariant culture makes "1.5" read the same under any system locale. Without a
+            // number after the flag the book opens as soon as it can.
+            StartCoroutine(OpenLater(at + 1 < args.Length && float.TryParse(args[at + 1], NumberStyles.Float,
+                CultureInfo.InvariantCulture, out float seconds) ? seconds : 0f));
         }
     }
 

@@ -199,7 +199,7 @@ public class SqliteDatabase : IDisposable
         Path = path;
         // SQLite creates the file but not its folder, so a fresh data directory would make Open
         // fail without this.
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
 
         Connection = new SqliteConnection("Data Source=" + path);
         Connection.Open();

@@ -7,9 +7,16 @@ public class CharacterSelectTests
     [Fact]
     public void CreateListAndSelectOverTheNetwork()
     {
-        PlayerIdentity first = Game.EnterWorld("selector", "Bramble");
+        // Made under a locale whose minus sign is not the hyphen: the look's empty beard (-1) is kept.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+        PlayerIdentity first;
+        try { first = Game.EnterWorld("selector", "Bramble"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         Assert.Equal("Bramble", first.DisplayName);
         string id = first.CharacterId;
+        string look = ServerStorage.Characters.Get("selector", id).Appearance;
+        Assert.True(Appearance.TryParse(look, out Appearance parsed) && parsed.Beard == Appearance.None, look);
 
         Game.LogOut();
         CharacterRecord saved = ServerStorage.Characters.Get("selector", id);

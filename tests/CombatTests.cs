@@ -54,7 +54,8 @@ public class CombatTests
         Place(caster, new Vector3(-100f, 1f, -100f));
         TargetingClient.TestTarget(bandit);
 
-        Assert.Contains("Out of range.", Game.Console("key 1", "wait 0.2"));
+        // Drags released over another slot leave no click behind: the next click uses the ability.
+        Assert.Contains("Out of range.", Game.Console("drag ability-1 ability-2", "drag ability-2 ability-1", "click ability-1", "wait 0.2"));
 
         Place(caster, new Vector3(-100f, 1f, -92f));
         Mana mana = caster.GetComponent<Mana>();
@@ -66,6 +67,46 @@ public class CombatTests
         Assert.True(bandit.Health.Current <= before - 30);
         AbilityCatalog.TryGet("strike", out AbilityCatalog.Ability strike);
         Assert.True(PlayerAbilities.Local.CooldownOf(strike).Left > 1.5f);
+        Game.Network.ServerManager.Despawn(bandit.NetworkObject);
+    }
+
+    [Fact]
+    public void DamageAndHealingOverTimeLandTheirLastTickOnSlowFrames()
+    {
+        PlayerIdentity caster = Enter("combatovertime", "Nettlebed");
+        PlayerProgress progress = caster.GetComponent<PlayerProgress>();
+        foreach (string talent in new[] { "renew", "thorn_lash" })
+            progress.ServerTalents[System.Array.FindIndex(Talents.All, n => n.Id == talent)] = 1;
+        Monster bandit = SpawnBandit(new Vector3(-60f, 0f, 100f));
+        bandit.Stun(30f);
+        Place(caster, new Vector3(-60f, 1f, 88f));
+        TargetingClient.TestTarget(bandit);
+        Health health = caster.GetComponent<Health>();
+        MeadowScenes.Set(health, "_regenDelay", 0f);   // only Renew heals
+        health.Damage(60);
+        int hurt = health.Current, lashes = 0;
+        System.Action<Health, int, PlayerIdentity, string> count = (hit, _, _, source) => { if (hit == bandit.Health && source == "Thorn Lash") lashes++; };
+        // Frames 0.26 s apart, as on a slow machine: the last ticks fall due between two frames.
+        void SlowFrames(float seconds)
+        {
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(260))
+                EngineLoop.Step();
+        }
+        Health.OnAnyServerHit += count;
+        try
+        {
+            PlayerAbilities.Local.Press("renew");
+            SlowFrames(2.7f);
+            PlayerAbilities.Local.Press("thorn_lash");
+            SlowFrames(11f);
+        }
+        finally
+        {
+            Health.OnAnyServerHit -= count;
+            MeadowScenes.Set(health, "_regenDelay", 6f);
+        }
+        Assert.Equal(1 + 5, lashes);   // the hit, then a tick every 2 s for 10 s
+        Assert.Equal(hurt + 6 * Mathf.RoundToInt(7 * progress.HealMultiplier), health.Current);
         Game.Network.ServerManager.Despawn(bandit.NetworkObject);
     }
 

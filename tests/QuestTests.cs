@@ -43,6 +43,13 @@ public class QuestTests
         Talk(me, QuestManager.FeathersClue, "", "Ask Elder Maple on the hamlet green what happened");
         Assert.Contains("[Label dialogue-text] Feathers, scattered along the path west. Odd.", GameConsole.Screen());
         Assert.Equal(QuestManager.AskMaple, ServerStorage.Progression.GetQuestStep(me.CharacterId, QuestManager.Act1));
+
+        // Present at the leader's defeat before following the clues: no hoard, and no step skipped.
+        Assert.Equal("You step into the Golem Cave.", World.Use(me, "golem-cave-entrance").Message);
+        Monster.Spawned.Find(m => m != null && m.IsBoss && m.gameObject.scene == me.gameObject.scene).Health.Damage(100000, me);
+        Game.Console("wait 0.5");
+        Assert.Equal(QuestManager.AskMaple, ServerStorage.Progression.GetQuestStep(me.CharacterId, QuestManager.Act1));
+        Assert.Equal(0, ClientInventory.Count("heirloom_hoe"));
     }
 
     static void Talk(PlayerIdentity me, string id, string reply, string objective)

@@ -65,6 +65,18 @@ public class WorldInteractionTests
             pools.SetValue(spawner, kept);
         }
     }
+
+    [Fact]
+    public void ACopyTakenInAnotherSceneComesBackItself()
+    {
+        Assert.True(Interactable.TryGet("gather-foxglove", out Interactable meadowCopy));
+        GameObject copied = Object.Instantiate(meadowCopy.gameObject, meadowCopy.transform.position, Quaternion.identity);
+        UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(copied, UnityEngine.SceneManagement.SceneManager.CreateScene("Copy"));
+        Interactable copy = copied.GetComponent<Interactable>();
+        MeadowScenes.Manager.GetComponent<MeadowInteraction>().SetAvailable(copy, false, 0.5f);
+        Game.Until(() => copy.Available, 3f, "the copy coming back");
+        Object.Destroy(copied);
+    }
 }
 
 /// <summary>Uses the world's things as the UI's client does: next to them, over the network.</summary>
