@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -114,13 +113,9 @@ public struct Appearance
     {
         // Field order here must match the indices TryParse reads: version, five slots, three
         // colors, headwear flag.
-        return string.Join(",", new object[]
-        {
-            "1",
-            Body, Face, Hair, Brows, Beard,
-            Skin, HairColor, Eyes,
-            Headwear ? 1 : 0,
-        }.Select(value => System.Convert.ToString(value, CultureInfo.InvariantCulture)));
+        // Invariant, so a locale's own minus sign never reaches the save string.
+        return string.Create(CultureInfo.InvariantCulture,
+            $"1,{Body},{Face},{Hair},{Brows},{Beard},{Skin},{HairColor},{Eyes},{(Headwear ? 1 : 0)}");
     }
 
     public static bool TryParse(string text, out Appearance appearance)

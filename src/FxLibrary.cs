@@ -20,18 +20,17 @@ public class FxLibrary : MonoBehaviour
         // Awake may have run already, on the old list: the lookup follows the new one.
         _byId.Clear();
         foreach (var e in _effects)
+        {
+            // Entries without a prefab or id are skipped; on a repeated id the later entry wins.
             if (e.Prefab != null && !string.IsNullOrEmpty(e.Id)) _byId[e.Id] = e;
+        }
     }
 
     void Awake()
     {
         if (MeadowServer.IsServerLaunch) { enabled = false; return; }   // no client art on the server build
         _instance = this;
-        foreach (var e in _effects)
-        {
-            // Entries without a prefab or id are skipped; on a repeated id the later entry wins.
-            if (e.Prefab != null && !string.IsNullOrEmpty(e.Id)) _byId[e.Id] = e;
-        }
+        Configure(_effects);
         Health.OnClientDied += OnSomethingDied;
     }
 
