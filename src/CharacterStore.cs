@@ -72,7 +72,7 @@ public class JsonCharacterStore : ICharacterStore
 
         // The three-per-account cap is checked first, so a full account sees that message whatever
         // name it tried.
-        if (ListForAccount(accountName).Count >= 3)
+        if (ListForAccount(accountName).Count >= CharacterOptions.MaxCharactersPerAccount)
         {
             error = "You already have 3 characters. Delete one to make another.";
             return false;

@@ -311,7 +311,7 @@ public class MeadowServer : MonoBehaviour
         {
             AccountName = accountName,
             Characters = summaries,
-            MaxCharacters = 3,
+            MaxCharacters = CharacterOptions.MaxCharactersPerAccount,
             Message = message ?? string.Empty
         });
         Debug.Log($"[MeadowServer] Sent {accountName} their {summaries.Length} character(s).");
