@@ -16,7 +16,7 @@ public class SqliteProgressionStore : IProgressionStore
     {
         // When no characters row matches, Level, Xp and ActiveGarland keep their ProgressionRecord
         // defaults.
-        ProgressionRecord rec = new ProgressionRecord { Garlands = new int[3][] };
+        ProgressionRecord rec = new ProgressionRecord { Garlands = new int[Trees.GarlandSlots][] };
         using (SqliteCommand cmd = _db.Command(
             "SELECT level, xp, active_garland FROM characters WHERE id = $c;",
             null, ("$c", characterId)))
@@ -41,10 +41,10 @@ public class SqliteProgressionStore : IProgressionStore
                 // Slot 100 holds the cross-garland talent ranks and is read as a variable-length
                 // list; slots 0 to 2 are the three garlands, and any other slot is ignored.
                 if (slot == TalentSlot) rec.Talents = ParseTalents(r.GetString(1));
-                else if (slot >= 0 && slot < 3) { rec.Garlands[slot] = Parse(r.GetString(1)); any = true; }
+                else if (slot >= 0 && slot < Trees.GarlandSlots) { rec.Garlands[slot] = Parse(r.GetString(1)); any = true; }
             }
         // Missing garland slots become eight zeros, so callers never see a null garland.
-        for (int i = 0; i < 3; i++) if (rec.Garlands[i] == null) rec.Garlands[i] = new int[8];
+        for (int i = 0; i < Trees.GarlandSlots; i++) if (rec.Garlands[i] == null) rec.Garlands[i] = new int[Trees.Count];
         // A character with no garland rows gets an all-zero slot 0 row written, so the first load
         // also seeds storage. Talent rows do not count, so this still fires when only slot 100
         // exists.
@@ -247,11 +247,11 @@ public class SqliteProgressionStore : IProgressionStore
 
     private static int[] Parse(string csv)
     {
-        int[] pts = new int[8];
+        int[] pts = new int[Trees.Count];
         string[] parts = (csv ?? "").Split(',');
         // Only the first eight values are read. Extra values are dropped, missing values stay 0,
         // and unparsable ones become 0 because TryParse writes 0 on failure.
-        for (int i = 0; i < 8 && i < parts.Length; i++) int.TryParse(parts[i], out pts[i]);
+        for (int i = 0; i < Trees.Count && i < parts.Length; i++) int.TryParse(parts[i], out pts[i]);
         return pts;
     }
 }
