@@ -26,10 +26,10 @@ public class JsonProgressionStore : IProgressionStore
             Level = Math.Max(1, entry.Level),
             Xp = entry.Xp,
             ActiveGarland = Mathf.Clamp(entry.ActiveGarland, 0, 2),
-            Garlands = new int[3][],
+            Garlands = new int[Trees.GarlandSlots][],
         };
-        for (var g = 0; g < 3; g++)
-            record.Garlands[g] = g < entry.Garlands.Length ? Parse(entry.Garlands[g]) : new int[8];
+        for (var g = 0; g < Trees.GarlandSlots; g++)
+            record.Garlands[g] = g < entry.Garlands.Length ? Parse(entry.Garlands[g]) : new int[Trees.Count];
 
         // A character seen for the first time gets its first garland written
         // straight back, so the file holds every garland from then on.
@@ -69,13 +69,13 @@ public class JsonProgressionStore : IProgressionStore
         // A file saved with fewer garlands than a character now has is grown,
         // filling the missing ones as empty, instead of faulting on the
         // assignment below.
-        if (entry.Garlands.Length < 3)
+        if (entry.Garlands.Length < Trees.GarlandSlots)
         {
-            var grown = new string[3];
+            var grown = new string[Trees.GarlandSlots];
             for (var g = 0; g < grown.Length; g++)
                 grown[g] = g < entry.Garlands.Length
                     ? entry.Garlands[g]
-                    : string.Join(",", new int[8]);
+                    : string.Join(",", new int[Trees.Count]);
             entry.Garlands = grown;
         }
         // The slot must be 0–2; any other value throws here.
@@ -245,7 +245,7 @@ public class JsonProgressionStore : IProgressionStore
     private static int[] Parse(string csv)
     {
         // Always eight values. Extra parts are ignored, and missing or bad ones stay 0.
-        var values = new int[8];
+        var values = new int[Trees.Count];
         var parts = (csv ?? "").Split(',');
         for (var i = 0; i < values.Length && i < parts.Length; i++) int.TryParse(parts[i], out values[i]);
         return values;
