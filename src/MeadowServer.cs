@@ -133,10 +133,9 @@ public class MeadowServer : MonoBehaviour
 
             // The launcher passes its pid so this instance can quit along with it;
             // see ExitWithParentRoutine.
-            var commandLine = Environment.GetCommandLineArgs();
             // The pid has to be the very next argument. "-exitWithParent" given last or with a
             // non-numeric value is ignored.
-            int exitWithParentIndex = Array.IndexOf(commandLine, "-exitWithParent");
+            int exitWithParentIndex = Array.IndexOf(Environment.GetCommandLineArgs(), "-exitWithParent");
             if (exitWithParentIndex >= 0
                 && exitWithParentIndex + 1 < Environment.GetCommandLineArgs().Length
                 && int.TryParse(Environment.GetCommandLineArgs()[exitWithParentIndex + 1], out int parentPid))
