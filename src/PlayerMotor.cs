@@ -25,7 +25,7 @@ public class PlayerMotor : NetworkBehaviour
     [Header("Jump")]
     [SerializeField] private float _jumpSpeed = 6.5f;
     [SerializeField] private float _gravity = 20f;
-    [Header("Meadow bounds (Milestone 1)")]
+    [Header("Meadow bounds")]
     [SerializeField] private float _bounds = 40f;
     [Header("Collision")]
     [Tooltip("Physics layer of things players can't walk through (built by Meadow Bound > Rebuild Meadow Dressing).")]
