@@ -127,7 +127,7 @@ public class PlayerAnimation : MonoBehaviour
 
         // The model moves, not the root. A float started while another is running keeps the
         // base it started from rather than re-snapshotting mid-float.
-        if (_floatModel == null) { _floatModel = ((Component)_animator).transform; _floatBase = _floatModel.localPosition; }
+        if (_floatModel == null) { _floatModel = _animator.transform; _floatBase = _floatModel.localPosition; }
         // Restarting the clock lets back-to-back teleports each get a full float.
         _floatStart = Time.time;
         Debug.Log($"[Animation] {name} arrived by teleport; floating down");
