@@ -106,12 +106,12 @@ public class Health : NetworkBehaviour
     {
         multiplier = Mathf.Clamp(multiplier, 0.1f, 1f);
         // True while an earlier guard is still running.
-        bool unreachable = Time.time < _guardUntil;
+        bool guardRunning = Time.time < _guardUntil;
         // A running guard keeps the lower (stronger) multiplier; an expired one is replaced
         // outright.
-        _guardMultiplier = unreachable ? Mathf.Min(_guardMultiplier, multiplier) : multiplier;
+        _guardMultiplier = guardRunning ? Mathf.Min(_guardMultiplier, multiplier) : multiplier;
         // An expired guard's end is ignored, so the new end is simply now plus the seconds.
-        _guardUntil = Mathf.Max(unreachable ? _guardUntil : 0, Time.time + seconds);
+        _guardUntil = Mathf.Max(guardRunning ? _guardUntil : 0, Time.time + seconds);
     }
 
     private float _guardMultiplier = 1f, _guardUntil = -999f;
