@@ -146,8 +146,8 @@ public class BagPanel : MonoBehaviour
 			StartCoroutine(EquipLater(args[equip + 1], delay));
 		int use = Array.IndexOf(args, "-autouse");
 		if (use >= 0 && use + 2 < args.Length
-			&& float.TryParse(args[use + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float uuse))
-			StartCoroutine(UseLater(args[use + 1], uuse));
+			&& float.TryParse(args[use + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float useDelay))
+			StartCoroutine(UseLater(args[use + 1], useDelay));
 	}
 
 	private IEnumerator EquipLater(string itemId, float seconds)
