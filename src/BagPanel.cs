@@ -264,7 +264,7 @@ public class BagPanel : MonoBehaviour
 
 		// The belt accelerator: over a usable row, a slot's key assigns it.
 		if (IsHoveringUsable)
-			for (int slot = 0; slot < 4; slot++)
+			for (int slot = 0; slot < QuickSlots.SlotCount; slot++)
 				if (kb[QuickSlots.KeyFor(slot)].wasPressedThisFrame)
 				{
 					QuickSlots.Assign(slot, _hovered);
