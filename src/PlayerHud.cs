@@ -55,7 +55,7 @@ public class PlayerHud : MonoBehaviour
             return;
         // Counts as maxed at level 20 or when nothing more is needed. The bar then shows full
         // instead of dividing by zero.
-        bool maxed = prog.ClientXpToNext <= 0 || prog.Level >= 20;
+        bool maxed = prog.ClientXpToNext <= 0 || prog.Level >= Trees.MaxLevel;
         // The float cast avoids integer division, which would read 0 until the level is complete.
         float fraction = maxed ? 1f : Mathf.Clamp01(prog.ClientXp / (float)prog.ClientXpToNext);
         _xpFill.style.width = Length.Percent(fraction * 100f);
