@@ -16,11 +16,11 @@ public class CharacterLook : MonoBehaviour
     [Tooltip("The outfit's own choices, used when a character has no saved look.")]
     [SerializeField] private int _defaultFace;
     [Tooltip("The outfit's own choices, used when a character has no saved look.")]
-    [SerializeField] private int _defaultHair = -1;
+    [SerializeField] private int _defaultHair = Appearance.None;
     [Tooltip("The outfit's own choices, used when a character has no saved look.")]
     [SerializeField] private int _defaultBrows;
     [Tooltip("The outfit's own choices, used when a character has no saved look.")]
-    [SerializeField] private int _defaultBeard = -1;
+    [SerializeField] private int _defaultBeard = Appearance.None;
     [SerializeField] private GameObject[] _headwear = new GameObject[0];
 
     /// <summary>
@@ -63,7 +63,7 @@ public class CharacterLook : MonoBehaviour
     /// <summary>The look this outfit starts from: what it was built with.</summary>
     public Appearance OutfitDefault => new()
     {
-        Body = _feminine ? 1 : 0,
+        Body = _feminine ? Appearance.Feminine : Appearance.Masculine,
         Face = _defaultFace,
         Hair = _defaultHair,
         Brows = _defaultBrows,
