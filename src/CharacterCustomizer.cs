@@ -122,7 +122,7 @@ public class CharacterCustomizer : MonoBehaviour
 
         Selector(right, "body", "Body",
             () => _look.IsFeminine ? "Feminine" : "Masculine",
-            delta => { _look.Body = _look.IsFeminine ? 0 : 1; if (_look.IsFeminine) _look.Beard = -1; SpawnPreview(); });
+            delta => { _look.Body = _look.IsFeminine ? Appearance.Masculine : Appearance.Feminine; if (_look.IsFeminine) _look.Beard = Appearance.None; SpawnPreview(); });
         Selector(right, "face", "Face", () => $"Face {_look.Face + 1}",
             delta => _look.Face += delta);
         Selector(right, "hair", "Hair",
