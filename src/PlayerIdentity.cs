@@ -73,12 +73,12 @@ public class PlayerIdentity : NetworkBehaviour
     {
         // Both checks are needed: a valid class can still be past the end of a short model array.
         if (!CharacterOptions.IsValidClass(classIndex) || classIndex >= _classModels.Length) return null;
-        var male = _classModels[classIndex];
-        var female = classIndex < _altModels.Length ? _altModels[classIndex] : null;
-        var wanted = male != null ? male.GetComponent<CharacterLook>() : null;
+        var primary = _classModels[classIndex];
+        var alternate = classIndex < _altModels.Length ? _altModels[classIndex] : null;
+        var primaryLook = primary != null ? primary.GetComponent<CharacterLook>() : null;
         // The alternate model is used only when the primary model's CharacterLook has the other
         // body type and an alternate exists; otherwise the primary (possibly null) is returned.
-        return wanted == null || wanted.Feminine == feminine || female == null ? male : female;
+        return primaryLook == null || primaryLook.Feminine == feminine || alternate == null ? primary : alternate;
     }
 
     // Keeps a look within the face, hair, brow and beard counts the class's model offers.
