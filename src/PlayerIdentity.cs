@@ -189,14 +189,14 @@ public class PlayerIdentity : NetworkBehaviour
     {
         if (_model == null || !CharacterOptions.IsValidColor(colorIndex)) return;
 
-        var look = CharacterOptions.ColorAt(colorIndex);
+        var outfitColor = CharacterOptions.ColorAt(colorIndex);
 
         if (_model.TryGetComponent<CharacterLook>(out var lookable))
         {
             bool hasLook = Appearance.TryParse(_appearance.Value, out var appearance);
             // The third argument marks that the outfit's own default look is in use rather than a
             // cosmetic one.
-            lookable.Apply(hasLook ? appearance : lookable.OutfitDefault, look, !hasLook);
+            lookable.Apply(hasLook ? appearance : lookable.OutfitDefault, outfitColor, !hasLook);
             return;
         }
 
@@ -206,7 +206,7 @@ public class PlayerIdentity : NetworkBehaviour
         {
             // Reading the block first keeps other per-renderer properties already set on it.
             renderer.GetPropertyBlock(_block);
-            _block.SetColor(PrimaryColorId, look);
+            _block.SetColor(PrimaryColorId, outfitColor);
             renderer.SetPropertyBlock(_block);
         }
     }
