@@ -108,7 +108,7 @@ public class ChatBox : MonoBehaviour
         _input = _doc.Q<TextField>("chat-input");
         _channelLabel = _doc.Q<Label>("chat-channel");
         _hint = _doc.Q<Label>("chat-hint");
-        _input.maxLength = 200;
+        _input.maxLength = MeadowChat.MaxLength;
         _input.RegisterValueChangedCallback(OnInputChanged);
         // Clicking the field hands typing back to the field itself. Trickle-down means this runs
         // before the field handles the press.
@@ -734,7 +734,7 @@ public class ChatBox : MonoBehaviour
     {
         // Matches the field's maxLength of 200, because text typed by hand doesn't go through the
         // field's own limit.
-        if (value.Length > 200) value = value.Substring(0, 200);
+        if (value.Length > MeadowChat.MaxLength) value = value.Substring(0, MeadowChat.MaxLength);
         _input.value = value;
         _input.SelectRange(_input.value.Length, _input.value.Length); // caret stays at the end
     }
