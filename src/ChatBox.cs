@@ -302,7 +302,7 @@ public class ChatBox : MonoBehaviour
         }
     }
 
-    /// <summary>Bit for one ChatKind (the design's "individually toggle which ones"): bit index = enum byte value.</summary>
+    /// <summary>Bit for one ChatKind: bit index = enum byte value.</summary>
     static int Bit(ChatKind kind) => 1 << (byte)kind;
 
     /// <summary>Every known category except the given ones - new tabs name only what they drop.</summary>
