@@ -45,7 +45,7 @@ public class PlayerAbilities : NetworkBehaviour
     private readonly System.Collections.Generic.Dictionary<string, float> _recastUntil = new();
     /// <summary>How long the local caster's last global cooldown was, as the server sent it — 2.5 s until told
     /// otherwise, so the sweep always comes out even.</summary>
-    public float GcdLength { get; private set; } = 2.5f;
+    public float GcdLength { get; private set; } = AbilityCatalog.GcdSeconds;
     /// <summary>Each ability's own cooldown on the caster's client — when it ends and how long it was.</summary>
     private readonly System.Collections.Generic.Dictionary<string, (float EndsAt, float Length)> _clientRecasts = new();
 
@@ -180,7 +180,7 @@ public class PlayerAbilities : NetworkBehaviour
         var target = TargetFor(ability);
         var (left, _) = CooldownOf(ability);
         // Not ready — say why in plain words. The sweep is draining either way.
-        if (left > 0.5f) { Refused(left > 0.05f ? "Not ready yet." : ""); return; }
+        if (left > AbilityCatalog.QueueWindowSeconds) { Refused(left > 0.05f ? "Not ready yet." : ""); return; }
         // About to be ready, or mid-cast: hold it through the rest, so it fires the moment it clears rather than
         // waiting for another tap.
         if (left > 0f || IsCasting) { _queued = abilityId; _queuedTarget = target; return; }
@@ -351,10 +351,9 @@ public class PlayerAbilities : NetworkBehaviour
         if (ability.ManaCost > 0 && (_mana == null || _mana.Current < ability.ManaCost)) return "Not enough mana.";
 
         // The global cooldown leans with the gear's cooldown multiplier; the ability's own recast doesn't.
-        const float GcdLength = 2.5f;
         // With a cooldown multiplier of 0.8 this comes out at 2.0 s. The client is sent this
         // number, so its sweep matches the server.
-        float gcd = GcdLength * _combat.CooldownMultiplier;
+        float gcd = AbilityCatalog.GcdSeconds * _combat.CooldownMultiplier;
         // The cooldowns are committed here, before a cast even starts. An interrupted cast or one
         // that fails on mana when it lands still leaves them running.
         if (ability.OnGcd) _gcdUntil = now + gcd;
@@ -420,10 +419,10 @@ public class PlayerAbilities : NetworkBehaviour
             // A miss of the combo clears the chain when the ability is a finisher, so a finisher
             // can't be used as an opener for another.
             _comboLast = opens ? ability.Id : null;
-            _comboUntil = Time.time + 15f;
+            _comboUntil = Time.time + AbilityCatalog.ComboWindowSeconds;
             // The window goes to the owner so the HUD can show what the next on-combo attack will
             // do.
-            ComboTargetRpc(Owner, _comboLast, 15f);
+            ComboTargetRpc(Owner, _comboLast, AbilityCatalog.ComboWindowSeconds);
         }
         if (target != null)
         {
@@ -468,7 +467,7 @@ public class PlayerAbilities : NetworkBehaviour
                 // first tick never land together. The per-tick figure is fixed now from the
                 // multiplier at cast time; a damage buff that ends later doesn't shrink ticks
                 // already running.
-                _dots.Add((target, ability.Id, Mathf.Max(1, Mathf.RoundToInt(ability.DotDamage * HitMultiplier)), Time.time + 2f, Time.time + ability.DotSeconds));
+                _dots.Add((target, ability.Id, Mathf.Max(1, Mathf.RoundToInt(ability.DotDamage * HitMultiplier)), Time.time + AbilityCatalog.TickSeconds, Time.time + ability.DotSeconds));
                 Debug.Log($"[Abilities] {_identity.DisplayName} {ability.Name}: damage over time on {target.DisplayName} for {ability.DotSeconds:0} s");
             }
             if (ability.StunSeconds > 0f && !target.Health.IsDead) target.Stun(ability.StunSeconds);
@@ -491,7 +490,7 @@ public class PlayerAbilities : NetworkBehaviour
                 // Any heal-over-time on this player from this caster is replaced, whatever ability
                 // put it there.
                 _hots.RemoveAll(h => h.Target == allyHealth);   // One at a time, renewing rather than stacking.
-                _hots.Add((allyHealth, ally, Mathf.RoundToInt(ability.HealPerTick * healMul), Time.time + 2f, Time.time + ability.OverTimeSeconds));
+                _hots.Add((allyHealth, ally, Mathf.RoundToInt(ability.HealPerTick * healMul), Time.time + AbilityCatalog.TickSeconds, Time.time + ability.OverTimeSeconds));
                 Debug.Log($"[Abilities] {_identity.DisplayName} {ability.Name} on {ally.DisplayName} for {ability.OverTimeSeconds:0} s");
                 // The healed player's client is told what to count down.
                 if (ally.Owner != null && ally.Owner.IsActive && ally.TryGetComponent<PlayerAbilities>(out var allyAbilities))
@@ -562,7 +561,7 @@ public class PlayerAbilities : NetworkBehaviour
         if (amount <= 0) return;
         foreach (Monster monster in Monster.Spawned)
             if (monster != null && monster.gameObject.scene == gameObject.scene && monster.IsFighting(healed))
-                monster.AddThreat(_identity, amount * 0.5f);
+                monster.AddThreat(_identity, amount * AbilityCatalog.ThreatPerHeal);
     }
 
     /// <summary>The server's side of the clock — damage and healing over time ticking every two seconds, casts
@@ -582,7 +581,7 @@ public class PlayerAbilities : NetworkBehaviour
             dot.Target.Health.Damage(dot.PerTick, _identity, AbilityCatalog.TryGet(dot.Ability, out var dotAbility) ? dotAbility.Name : null);
             // The next tick is stepped from the scheduled time rather than from now, so a late
             // frame doesn't push every later tick back.
-            _dots[i] = (dot.Target, dot.Ability, dot.PerTick, dot.NextAt + 2f, dot.EndsAt);
+            _dots[i] = (dot.Target, dot.Ability, dot.PerTick, dot.NextAt + AbilityCatalog.TickSeconds, dot.EndsAt);
         }
         for (int i = _hots.Count - 1; i >= 0; i--)
         {
@@ -591,7 +590,7 @@ public class PlayerAbilities : NetworkBehaviour
             if (now < hot.NextAt) continue;
             int healed = hot.Target.Heal(hot.PerTick);
             HealThreat(hot.Healer, healed);
-            _hots[i] = (hot.Target, hot.Healer, hot.PerTick, hot.NextAt + 2f, hot.EndsAt);
+            _hots[i] = (hot.Target, hot.Healer, hot.PerTick, hot.NextAt + AbilityCatalog.TickSeconds, hot.EndsAt);
         }
 
         if (_casting != null)
@@ -633,12 +632,12 @@ public class PlayerAbilities : NetworkBehaviour
         if (!InRange(_autoTarget, StanceReach)) return;
         // The swing timer uses the same 2.5 s base as the global cooldown and the same gear
         // multiplier.
-        _nextAutoAttack = now + 2.5f * _combat.CooldownMultiplier;
+        _nextAutoAttack = now + AbilityCatalog.AutoAttackSeconds * _combat.CooldownMultiplier;
         // Turn to face it — unless the player is steering somewhere else.
         if (_motor == null || !_motor.HasMoveInput) _combat.Face(_autoTarget.transform);
         // The baseline swing is 9 damage times the hit multiplier, and never below 1. With a
         // multiplier of 1.5 that is 14 (13.5 rounded to even).
-        int swing = Mathf.Max(1, Mathf.RoundToInt(9f * HitMultiplier));
+        int swing = Mathf.Max(1, Mathf.RoundToInt(AbilityCatalog.AutoAttackDamage * HitMultiplier));
         // The log line is written once per new target, not on every swing.
         if (_loggedAutoTarget != _autoTarget)
         {
