@@ -158,17 +158,17 @@ public class PlayerAbilities : NetworkBehaviour
             yield return new WaitUntil(() => Time.unscaledTime - entered >= at);
             Debug.Log($"[Abilities] Test press {id}");
             // "-autoability heal>SomeName" names the ally it should target — the rest never have one and don't get one.
-            string[] id2 = id.Split('>');
+            string[] idAndAlly = id.Split('>');
             // A name that matches no one leaves the target null. If several match, the last one
             // found wins.
-            if (id2.Length == 2)
+            if (idAndAlly.Length == 2)
             {
-                PlayerIdentity touched = null;
+                PlayerIdentity ally = null;
                 foreach (var pc in PlayerIdentity.Active)
-                    if (pc != null && pc.DisplayName == id2[1]) touched = pc;
-                TargetingClient.TestTarget(touched);
+                    if (pc != null && pc.DisplayName == idAndAlly[1]) ally = pc;
+                TargetingClient.TestTarget(ally);
             }
-            Press(id2[0]);
+            Press(idAndAlly[0]);
         }
     }
 
