@@ -439,7 +439,7 @@ public class AbilityBar : MonoBehaviour
         string kind = a.Kind == AbilityKind.Weaponskill ? "Weaponskill" : a.Kind == AbilityKind.Spell ? "Spell" : "Off the global cooldown";
         string cast = a.CastSeconds > 0 ? $"{a.CastSeconds:0.#} s cast" : "Instant";
         string range = a.Target == AbilityTarget.Self ? a.HealRadius > 0 ? $"Around you, {a.HealRadius:0} m" : "Self"
-                       : a.Range <= 2.4f ? "Melee" : $"{a.Range:0} m";
+                       : a.Range <= AbilityCatalog.MeleeRange ? "Melee" : $"{a.Range:0} m";
         // Trees.Names is indexed by the enum value, so its order must follow Tree.
         string learned = a.Tree is Tree tree ? $" · {Trees.Names[(int)tree]} {a.Rank}" : " · Everyone";
         return $"{kind} · {cast} · {range}{learned}";
