@@ -148,7 +148,7 @@ public static class AbilityCatalog
         var list = new List<Ability>();
         // Walks trees 0–7 by number, so a Tree value beyond 7 is never unlocked; the list is
         // ordered by tree, then by position in All.
-        for (int t = 0; t < 8; t++)
+        for (int t = 0; t < Trees.Count; t++)
         {
             foreach (var a in All)
             {
