@@ -190,7 +190,7 @@ public class SpellBook : MonoBehaviour
 
         Section("Everyone's", null, talents);
         // Trees 0-3 serve both as indexes into TreeNames and as TalentTree values.
-        for (int tree = 0; tree < 4; tree++)
+        for (int tree = 0; tree < Talents.TreeCount; tree++)
         {
             Section(Talents.TreeNames[tree], (TalentTree)tree, talents);
         }
