@@ -289,7 +289,7 @@ public class TalentPanel : MonoBehaviour
 			: "New points can be spent anywhere. Taking points back out (a re-weave) is free in the hamlet.";
 
 		_columns.Clear();
-		for (int tree = 0; tree < 4; tree++)
+		for (int tree = 0; tree < Talents.TreeCount; tree++)
 			_columns.Add(Column((TalentTree)tree));
 	}
 
@@ -306,14 +306,14 @@ public class TalentPanel : MonoBehaviour
 		column.Add(name);
 		column.Add(role);
 
-		for (int tier = 1; tier <= 5; tier++)
+		for (int tier = 1; tier <= Talents.Tiers; tier++)
 		{
 			bool open = Talents.TierOpen(_pending, tree, tier);
 			VisualElement tierRow = new VisualElement();
 			tierRow.AddToClassList("talent-tier");
 			tierRow.EnableInClassList("talent-tier--locked", !open);
 			Label tierLabel = new Label(open
-				? (tier == 5 ? "Capstone" : $"Tier {tier}")
+				? (tier == Talents.Tiers ? "Capstone" : $"Tier {tier}")
 				: $"Tier {tier} · {Talents.TierNeeds[tier]} in {Talents.TreeNames[(int)tree]}");
 			tierLabel.AddToClassList("talent-tier-label");
 			tierRow.Add(tierLabel);
@@ -468,7 +468,7 @@ public class TalentPanel : MonoBehaviour
 
 		VisualElement cards = new VisualElement();
 		cards.AddToClassList("talent-tutorial-cards");
-		for (int tree = 0; tree < 4; tree++)
+		for (int tree = 0; tree < Talents.TreeCount; tree++)
 		{
 			VisualElement card = new VisualElement();
 			card.AddToClassList("talent-tutorial-card");
