@@ -328,7 +328,7 @@ public static class Talents
             int[] need = { a, b, c, d };
             bool has = true;
             int total = 0;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < TreeCount; i++)
             {
                 if (spent[i] < need[i]) has = false;
                 if (need[i] > 0) total += spent[i];
@@ -345,7 +345,7 @@ public static class Talents
         // No combination — the lean is the strongest tree, if there is one.
         int top = 0;
         // On a tie the lower tree index stays on top.
-        for (int i = 1; i < 4; i++)
+        for (int i = 1; i < TreeCount; i++)
             if (spent[i] > spent[top]) top = i;
         // Mastery needs 10 points in one tree, a lean 3; below that the player is a Wanderer.
         if (spent[top] >= 10) return Masteries[top];
