@@ -82,7 +82,7 @@ public class PlayerProgress : NetworkBehaviour
         var store = ServerStorage.Progression;
         _record = store != null
             ? store.Load(character.Id, character.ClassIndex)
-            : new ProgressionRecord { Garlands = new[] { Trees.StartingPoints(character.ClassIndex), new int[8], new int[8] } };
+            : new ProgressionRecord { Garlands = new[] { Trees.StartingPoints(character.ClassIndex), new int[Trees.Count], new int[Trees.Count] } };
 
         bool refund = false;
         // Invalid ranks are wiped, not repaired: the character starts from zero nodes and the
@@ -113,20 +113,20 @@ public class PlayerProgress : NetworkBehaviour
     public void AddXp(int amount)
     {
         // Level 20 is the cap; XP given at the cap is thrown away.
-        if (_record == null || amount <= 0 || _record.Level >= 20) return;
+        if (_record == null || amount <= 0 || _record.Level >= Trees.MaxLevel) return;
         _record.Xp += amount;
         int ups = 0;
         // One large gain can pass several levels; the leftover XP carries into the next level.
         // With 100 needed at level 3 and 150 at level 4, a gain of 260 from 0 ends at level 5 with
         // 10 XP.
-        while (_record.Level < 20 && _record.Xp >= Trees.XpToNext(_record.Level))
+        while (_record.Level < Trees.MaxLevel && _record.Xp >= Trees.XpToNext(_record.Level))
         {
             _record.Xp -= Trees.XpToNext(_record.Level);
             _record.Level++;
             ups++;
         }
         // At the cap XP is cleared so the saved and shown XP do not grow past the last level.
-        if (_record.Level >= 20) _record.Xp = 0;
+        if (_record.Level >= Trees.MaxLevel) _record.Xp = 0;
         ServerStorage.Progression?.SaveLevel(_characterId, _record.Level, _record.Xp);
         // Apply before SendState so the client gets the new level together with the title and
         // bonuses it unlocks.
