@@ -125,7 +125,7 @@ public static class Talents
     /// and beyond give 21.
     /// </summary>
     public static int PointsAtLevel(int level) =>
-        level < 2 ? 0 : Math.Min(level, 20) + 1;
+        level < 2 ? 0 : Math.Min(level, Trees.MaxLevel) + 1;
 
     public static int Spent(int[] ranks)
     {
