@@ -432,24 +432,24 @@ public class PartyManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Suggested role from where someone's talents sit: Tank when might holds the most points,
-    /// Healer when dexterity does, otherwise Damage. A character with no points reads as
+    /// Suggested role from where someone's talents sit: Tank when Guard holds the most points,
+    /// Healer when White Magic does, otherwise Damage. A character with no points reads as
     /// plain damage.
     /// </summary>
     public static PartyRole RoleFor(int[] points)
     {
-        const int might = 1, dexterity = 4;
+        const int guard = (int)Tree.Guard, whiteMagic = (int)Tree.WhiteMagic;
         // Fewer than eight entries is treated as no talents at all.
-        if (points == null || points.Length < 8) return PartyRole.Damage;
+        if (points == null || points.Length < Trees.Count) return PartyRole.Damage;
 
-        int m = points[might], d = points[dexterity], highest = 0;
+        int g = points[guard], w = points[whiteMagic], highest = 0;
         for (int i = 0; i < points.Length; i++) highest = Mathf.Max(highest, points[i]);
-        // Every point zero means highest stays 0, and without this guard might would equal it and
+        // Every point zero means highest stays 0, and without this guard Guard would equal it and
         // read as Tank.
         if (highest == 0) return PartyRole.Damage;
 
-        if (m == highest) return PartyRole.Tank;
-        if (d == highest) return PartyRole.Healer;
+        if (g == highest) return PartyRole.Tank;
+        if (w == highest) return PartyRole.Healer;
         return PartyRole.Damage;
     }
 
