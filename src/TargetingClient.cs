@@ -151,8 +151,7 @@ public class TargetingClient : MonoBehaviour
         _ringLayer = new VisualElement { name = "target-ring-layer", pickingMode = PickingMode.Ignore };
         _ringLayer.style.position = Position.Absolute;
         _ringLayer.style.left = _ringLayer.style.top = _ringLayer.style.right = _ringLayer.style.bottom = 0;
-        VisualElement ringLayer = _ringLayer;
-        ringLayer.generateVisualContent += DrawRings;
+        _ringLayer.generateVisualContent += DrawRings;
         VisualElement nameplates = root.Q<VisualElement>("nameplate-layer");
         // Inserting the ring layer just before the nameplate layer makes the rings draw under the
         // nameplates.
