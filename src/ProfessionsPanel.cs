@@ -191,7 +191,7 @@ public class ProfessionsPanel : MonoBehaviour
     void Rebuild()
     {
         var me = Me();
-        var P = me != null ? me.GetComponent<PlayerProgress>() : null;
+        var progress = me != null ? me.GetComponent<PlayerProgress>() : null;
 
         _list.Clear();
         string group = null;
@@ -210,7 +210,7 @@ public class ProfessionsPanel : MonoBehaviour
             // Copies the loop index, so each row's click handler selects its own row and not the
             // value i ends with.
             int index = i;
-            int xp = XpOf(P, prof.Skill);
+            int xp = XpOf(progress, prof.Skill);
             var row = new Button(() => { _selected = index; Rebuild(); }) { text = "" };
             row.AddToClassList("prof-row");
             row.EnableInClassList("prof-row--selected", i == _selected);
@@ -239,7 +239,7 @@ public class ProfessionsPanel : MonoBehaviour
 
         // _selected is only clamped when opened from the command line, so it has to stay a valid
         // index into Professions.All.
-        BuildDetail(Professions.All[_selected], XpOf(P, Professions.All[_selected].Skill), me);
+        BuildDetail(Professions.All[_selected], XpOf(progress, Professions.All[_selected].Skill), me);
     }
 
     void BuildDetail(Professions.Profession prof, int xp, PlayerIdentity me)
