@@ -39,8 +39,7 @@ public class ProfessionsPanel : MonoBehaviour
         // or subscribing to events.
         if (MeadowServer.IsServerLaunch) { enabled = false; return; }
 
-        var doc = GetComponent<UIDocument>();
-        var rootHost = doc.rootVisualElement;
+        var rootHost = GetComponent<UIDocument>().rootVisualElement;
         _root = new VisualElement { name = "prof-panel" };
         _root.AddToClassList("prof-panel");
 
