@@ -23,7 +23,7 @@ public static class BlockerPhysics
     {
         // A zero mask, no Blocker layer, leaves the position as it is.
         if (body == null || mask == 0) return position;
-        float calfY = position.y;
+        float startY = position.y;
         // Overlap test along the capsule's axis between the centers of its two hemispheres.
         float halfAxis = Mathf.Max(0f, body.height * 0.5f - body.radius);
         for (int pass = 0; pass < 3; pass++)
@@ -53,7 +53,7 @@ public static class BlockerPhysics
             if (!moved) break;
         }
         // Restores the starting height in case anything shifted Y.
-        position.y = calfY;
+        position.y = startY;
         return position;
     }
 }
