@@ -351,8 +351,8 @@ public class Monster : NetworkBehaviour
             {
                 if (!IsValidTarget(player)) continue;
                 if (Flat(player.transform.position - _strikeCentre).magnitude > radius) continue;
-                if (player.TryGetComponent(out PlayerTargeting taunting))
-                    taunting.AttackedBy(NetworkObject);                     // being hit fights back
+                if (player.TryGetComponent(out PlayerTargeting targeting))
+                    targeting.AttackedBy(NetworkObject);                     // being hit fights back
                 player.GetComponent<Health>().Damage(damage, source:
                     _specialWinding ? $"The {_displayName}'s {_specialName}" : $"The {_displayName}");
                 if (_specialWinding)
