@@ -785,8 +785,8 @@ public class DungeonManager : MonoBehaviour
     {
         // Teleport on the NetworkTransform is called before moving, so clients snap instead of
         // interpolating across the map.
-        if (player.TryGetComponent(out NetworkTransform transform))
-            transform.Teleport();
+        if (player.TryGetComponent(out NetworkTransform networkTransform))
+            networkTransform.Teleport();
 
         // Height is pinned to 1 whatever the target, so every destination assumes ground at that
         // level.
