@@ -142,10 +142,10 @@ public class FarmPlot : Interactable
         }
         var (crop, growth, wet) = Now();
         // Wet soil is only shown under a planted crop.
-        bool wearsHat = wet && crop.Length > 0;
-        if (_wetSoil != null && _wetSoil.activeSelf != wearsHat)
+        bool showWetSoil = wet && crop.Length > 0;
+        if (_wetSoil != null && _wetSoil.activeSelf != showWetSoil)
         {
-            _wetSoil.SetActive(wearsHat);
+            _wetSoil.SetActive(showWetSoil);
         }
         // Rebuild the model only when the crop id changes; an id with no matching prefab leaves no
         // model.
