@@ -96,16 +96,16 @@ public class PlayerChicken : MonoBehaviour
         }
         // Her feet, not the height of whoever she's following.
         target.y = transform.position.y - 1f;
-        var offset3 = target - _hen.transform.position;
-        offset3.y = 0;
+        var toTarget = target - _hen.transform.position;
+        toTarget.y = 0;
         // More than 15 units away horizontally, she snaps to the target this frame instead of
         // walking.
-        if (offset3.magnitude > 15f) { _hen.transform.position = target; return; }
+        if (toTarget.magnitude > 15f) { _hen.transform.position = target; return; }
 
         // Slows in proportion to distance near the target, e.g. 1 unit away gives at most 3 units
         // a second, and stops inside 0.3.
-        var desired = offset3.magnitude > 0.3f
-            ? offset3.normalized * Mathf.Min(pace, offset3.magnitude * 3f)
+        var desired = toTarget.magnitude > 0.3f
+            ? toTarget.normalized * Mathf.Min(pace, toTarget.magnitude * 3f)
             : Vector3.zero;
         // Exponential smoothing, so the easing doesn't depend on the frame rate.
         _velocity = Vector3.Lerp(_velocity, desired,
