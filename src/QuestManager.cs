@@ -86,14 +86,14 @@ public class QuestManager : MonoBehaviour
     private static int StepOf(PlayerIdentity player)
     {
         // Missing storage reads as step 0, NotStarted.
-        return ServerStorage.Progression?.GetQuestStep(player.CharacterId, Act1) ?? 0;
+        return ServerStorage.Progression?.GetQuestStep(player.CharacterId, Act1) ?? NotStarted;
     }
 
     private void SetStep(PlayerIdentity player, int step)
     {
         ServerStorage.Progression?.SetQuestStep(player.CharacterId, Act1, step);
-        // 7 is ReturnToMaple; every later step keeps the hen home too.
-        player.SetChickenHome(step >= 7); // The hen is home once freed.
+        // ReturnToMaple and every later step keep the hen home.
+        player.SetChickenHome(step >= ReturnToMaple); // The hen is home once freed.
         // The state is sent after storing the step, so the tracker never shows a step that was not
         // saved.
         SendState(player, step);
@@ -187,11 +187,11 @@ public class QuestManager : MonoBehaviour
         int step = StepOf(player);
         // Restores the hen's home flag on login, since SetStep is not called for returning
         // players.
-        player.SetChickenHome(step >= 7);
+        player.SetChickenHome(step >= ReturnToMaple);
 
         // First login: step 0 moves to AskMaple and plays the opening scene; later logins only
         // resend the tracker.
-        if (step == 0)
+        if (step == NotStarted)
         {
             SetStep(player, AskMaple);
             Say(player, "Morning",
@@ -342,7 +342,7 @@ public class QuestManager : MonoBehaviour
         // Every player who was in this dungeon gets the hoard, not just the last hit.
         foreach (PlayerIdentity player in DungeonManager.Instance.PlayersInScene(monster.gameObject.scene))
         {
-            int step = player != null ? StepOf(player) : 0;
+            int step = player != null ? StepOf(player) : NotStarted;
             // Only players on the Defeat-the-Leader step are rewarded, so the clue chain can't be
             // skipped and a repeat boss kill never gives the hoe or goods twice.
             if (step != DefeatLeader)
