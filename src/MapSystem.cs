@@ -20,7 +20,7 @@ public class MapSystem : MonoBehaviour
 {
     public static bool IsOpen { get; private set; }
 
-    /// <summary>Whether an Escape press this frame belongs to the map - see <see cref="SystemMenu.OwnsEscapeThisFrame"/>.</summary>
+    /// <summary>Whether an Escape press this frame belongs to the map - see <see cref="EscapeMenu"/>.</summary>
     public static bool OwnsEscapeThisFrame => IsOpen || _closedFrame == Time.frameCount;
 
     private readonly Dictionary<string, Texture> _maps = new Dictionary<string, Texture>();
