@@ -189,9 +189,9 @@ public class MapSystem : MonoBehaviour
         // frame spans 64 m, 32 m either side of the player. The Meadow (Half 68) becomes a 136 ×
         // 2.96875 ≈ 404 px image.
         float scale = 2.96875f;
-        float ppm = span * scale;
+        float imageSize = span * scale;
         Vector3 offset = me.position - area.Centre;
-        _miniImage.style.width = _miniImage.style.height = ppm;
+        _miniImage.style.width = _miniImage.style.height = imageSize;
         _miniImage.style.left = MiniSize * 0.5f - (offset.x + area.Half) * scale;
         // Screen y grows downward while world z grows north, so z is subtracted from Half here
         // rather than added to it as x is.
@@ -201,16 +201,16 @@ public class MapSystem : MonoBehaviour
         _coords.text = $"{Mathf.RoundToInt(offset.x)}, {Mathf.RoundToInt(offset.z)}";
 
         // The full map: the whole area fitted to the panel.
-        float fittedSize = FullSize / span;
-        _fullArrow.style.left = (offset.x + area.Half) * fittedSize - 7f;
-        _fullArrow.style.top = (area.Half - offset.z) * fittedSize - 9f;
+        float fittedScale = FullSize / span;
+        _fullArrow.style.left = (offset.x + area.Half) * fittedScale - 7f;
+        _fullArrow.style.top = (area.Half - offset.z) * fittedScale - 9f;
         _fullArrow.style.rotate = new StyleRotate(new Rotate(heading));
 
         if (Time.unscaledTime >= _nextMarkers)
         {
             // Unscaled time keeps markers refreshing even when the game's time scale is zero.
             _nextMarkers = Time.unscaledTime + 0.15f;
-            DrawMarkers(me, area, scale, fittedSize);
+            DrawMarkers(me, area, scale, fittedScale);
         }
     }
 
