@@ -77,7 +77,7 @@ public static class AbilityCatalog
     /// A 40-point Mend adds 20 threat.
     /// </summary>
     public const float ThreatPerHeal = 0.5f;        // points of threat per point of healing
-    public const float TickSeconds = 2f;            // heal-over-time period (the Renew effect)
+    public const float TickSeconds = 2f;            // damage- and heal-over-time period (Renew, Thorn Lash)
 
     /// <summary>
     /// Ids must be unique: TryGet's lookup keeps the last one, while Unlocked and At scan in order
